@@ -12,7 +12,7 @@ namespace LearnRhino9;
 
 // Opens the LEARN RHINO 9 panel docked and records that it has been placed once.
 [System.Runtime.InteropServices.Guid("77637039-8e16-4952-a4a7-52615fb9bce3")]
-public sealed class LearnRhino9Command : Command
+public sealed partial class LearnRhino9Command : Command
 {
     public override string EnglishName => "LearnRhino9";
 

@@ -651,8 +651,8 @@ namespace LearnRhino9
       if (!GameOn)
       {
         g.DrawText(SystemFonts.Bold(15), Colors.White, 10, 6, "LEARN RHINO 9");
-        var sub = SystemFonts.Default(BodyPadding);
-        g.DrawText(sub, Theme.HeaderSub, 10, 29, GameDraw.Fit(g, sub, _headerSub, w - 20));
+        var subFont = SystemFonts.Default(BodyPadding);
+        g.DrawText(subFont, Theme.HeaderSub, 10, 29, GameDraw.Fit(g, subFont, _headerSub, w - 20));
         PaintMap(g, 15, w - 10 - 5);
         g.FillRectangle(Theme.Track, 0, h - 5, w, 5);
         g.FillRectangle(Theme.Fill, 0, h - 5, w * Math.Max(0, Math.Min(1, _shownProgress)), 5);
@@ -1664,7 +1664,7 @@ namespace LearnRhino9
     {
       // A script can't start while another command is running, so the user is asked to end it
       // first.
-      if (Command.InCommand())
+      if (Rhino.Commands.Command.InCommand())
       {
         SetText(_setupStatus, "Finish or cancel the current command first (Esc).");
         return;

@@ -55,9 +55,9 @@ namespace LearnRhino9
             return null;
         }
 
-        public static double Num(this JsonElement e, string name, double fallback) => e.NumOpt(name) ?? fallback;
+        public static double Num(this JsonElement e, string name, double fallback = 0) => e.NumOpt(name) ?? fallback;
 
-        public static int Int(this JsonElement e, string name, int fallback)
+        public static int Int(this JsonElement e, string name, int fallback = 0)
         {
             var d = e.NumOpt(name);
             // Rounded rather than cut off, so 2.6 gives 3 and -2.6 gives -3; a value outside the
@@ -89,7 +89,7 @@ namespace LearnRhino9
             return null;
         }
 
-        public static bool Bool(this JsonElement e, string name, bool fallback) => e.BoolOpt(name) ?? fallback;
+        public static bool Bool(this JsonElement e, string name, bool fallback = false) => e.BoolOpt(name) ?? fallback;
 
         /// <summary>A list of strings — accepts a single string or an array of strings (and numbers).</summary>
         public static List<string> StrList(this JsonElement e, string name)

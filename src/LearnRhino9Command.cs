@@ -14,7 +14,7 @@ namespace LearnRhino9
     /// Run it if the panel was closed with its X and you want it back.
     /// Nothing here changes the model you're working in.
     /// </summary>
-    public class LearnRhino9Command : Command
+    public partial class LearnRhino9Command : Command
     {
         /// <summary>
         /// The static Instance is set only when the command object is constructed, so it stays null
@@ -23,21 +23,5 @@ namespace LearnRhino9
         public LearnRhino9Command() => Instance = this;
 
         public static LearnRhino9Command Instance { get; private set; }
-
-        public override string EnglishName => "LearnRhino9";
-
-        /// <summary>
-        /// RunCommand never edits the document and always reports success, even when the panel
-        /// could not be placed.
-        /// </summary>
-        protected override Result RunCommand(RhinoDoc doc, RunMode mode)
-        {
-            // PanelPlacement picks where the panel opens: the dock Rhino's own
-            // panels use (sitting beside Layers, its nearest neighbours), or a
-            // free-floating panel when they're all closed.
-            PanelPlacement.ShowDocked();
-
-            return Result.Success;
-        }
     }
 }

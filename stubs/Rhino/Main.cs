@@ -1,0 +1,1 @@
+namespace Rhino { static class Program { static void Main() {} } }
