@@ -1,5 +1,5 @@
 // Stands in for Rhino's AI panel and its agent (an outside AI service): the panel's runner for each document and
-// the conversation it keeps. The agent's plain stand-in answers from the prompt it was given, one event every 0.3 s.
+// the conversation it keeps. The agent's plain stand-in answers from the prompt it was given, over a few polls.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -69,37 +69,36 @@ namespace Rhino.AI
     public bool Done { get; }
   }
 
-  // One prompt and its answer. The answer arrives in stages as time passes: a tool call starts, it finishes,
-  // then each chunk of text; the turn is complete one stage after the last chunk, or when cancelled.
+  // One prompt and its answer, arriving as time passes: the tool call starts at 0.3 s and runs until 1.2 s (so a
+  // watch polling twice a second sees it), then a text chunk every 0.3 s; complete 0.3 s after the last, or on Cancel.
   internal sealed class AgentTurn
   {
-    const double StageSeconds = 0.3;
     readonly string _tool;
     readonly string[] _chunks;
-    int _frozenAt = -1;
+    double _frozenAt = -1;
 
     internal AgentTurn(string prompt, (string Tool, string[] Chunks) answer)
     { Prompt = prompt; StartedAt = DateTimeOffset.UtcNow; _tool = answer.Tool; _chunks = answer.Chunks; }
 
     public string Prompt { get; }
     public DateTimeOffset StartedAt { get; }
-    int Last => _chunks.Length + 3;
-    int Stage => _frozenAt >= 0 ? _frozenAt : Math.Min(Last, (int)((DateTimeOffset.UtcNow - StartedAt).TotalSeconds / StageSeconds));
-    public bool Completed => _frozenAt >= 0 || Stage >= Last;
+    double Elapsed => _frozenAt >= 0 ? _frozenAt : (DateTimeOffset.UtcNow - StartedAt).TotalSeconds;
+    double EndsAt => 1.5 + 0.3 * _chunks.Length;
+    public bool Completed => _frozenAt >= 0 || Elapsed >= EndsAt;
 
     public IReadOnlyList<AgentEvent> Events
     {
       get
       {
-        int stage = Stage;
+        double t = Elapsed;
         var events = new List<AgentEvent>();
-        if (stage >= 1) events.Add(new AgentEvent(AgentEventKind.ToolUse, _tool, stage >= 2));
-        for (int i = 0; i < _chunks.Length && stage >= i + 3; i++) events.Add(new AgentEvent(AgentEventKind.AssistantText, _chunks[i], true));
+        if (t >= 0.3) events.Add(new AgentEvent(AgentEventKind.ToolUse, _tool, t >= 1.2));
+        for (int i = 0; i < _chunks.Length && t >= 1.5 + 0.3 * i; i++) events.Add(new AgentEvent(AgentEventKind.AssistantText, _chunks[i], true));
         return events;
       }
     }
 
-    internal void Cancel() => _frozenAt = Stage;
+    internal void Cancel() => _frozenAt = Elapsed;
   }
 
   // The agent itself is an outside AI service; its plain stand-in looks at the model and answers from the prompt.
@@ -118,7 +117,7 @@ namespace Rhino.AI
         { int e = asked.IndexOf(end, StringComparison.Ordinal); if (e >= 0) asked = asked.Substring(0, e); }
       }
       if (asked.Length > 200) asked = asked.Substring(0, 200).TrimEnd() + "...";
-      return ("rhino__get_context", new[] { "You asked: \"" + asked.Trim() + "\". ", Looked(doc) });
+      return ("rhino__get_context", new[] { "You asked: \"" + asked.Trim() + "\" ", Looked(doc) });
     }
 
     static string Looked(RhinoDoc doc)
