@@ -164,7 +164,7 @@ internal static class Geo
         if (h < 45) return l < 0.4f ? "brown" : "orange";
         if (h < 70) return "yellow";
         if (h < 165) return "green";
-        if (h < 200) return "cyan";
+        if (h < 190) return "cyan";
         if (h < 250) return "blue";
         if (h < 285) return "purple";
         // Dark magenta is what most people call purple.
@@ -372,45 +372,28 @@ internal static class Geo
         _ => null,
     };
 
-    /// <summary>Surface area, or the area a closed flat curve encloses; NaN when there is none.</summary>
-    public static double Area(GeometryBase g)
+    // Area properties of a closed flat curve, a mesh or anything with a Brep form; null otherwise.
+    private static AreaMassProperties AreaProps(GeometryBase g) => g switch
     {
-        AreaMassProperties amp = g switch
-        {
-            Curve c => c.IsClosed ? AreaMassProperties.Compute(c) : null,
-            Mesh m => AreaMassProperties.Compute(m),
-            _ => Measurable(g) is Brep b ? AreaMassProperties.Compute(b) : null,
-        };
-        return amp?.Area ?? double.NaN;
-    }
+        Curve c => c.IsClosed ? AreaMassProperties.Compute(c) : null,
+        Mesh m => AreaMassProperties.Compute(m),
+        _ => Measurable(g) is Brep b ? AreaMassProperties.Compute(b) : null,
+    };
+
+    // Volume properties of a closed solid; null otherwise.
+    private static VolumeMassProperties VolumeProps(GeometryBase g)
+        => !IsSolid(g) ? null : g is Mesh m ? VolumeMassProperties.Compute(m)
+         : Measurable(g) is Brep b ? VolumeMassProperties.Compute(b) : null;
+
+    /// <summary>Surface area, or the area a closed flat curve encloses; NaN when there is none.</summary>
+    public static double Area(GeometryBase g) => AreaProps(g)?.Area ?? double.NaN;
 
     /// <summary>The volume of a closed solid; NaN when it isn't one.</summary>
-    public static double Volume(GeometryBase g)
-    {
-        if (!IsSolid(g)) return double.NaN;
-        VolumeMassProperties vmp = g is Mesh m ? VolumeMassProperties.Compute(m)
-                                 : Measurable(g) is Brep b ? VolumeMassProperties.Compute(b) : null;
-        return vmp != null ? Math.Abs(vmp.Volume) : double.NaN;
-    }
+    public static double Volume(GeometryBase g) => VolumeProps(g) is { } v ? Math.Abs(v.Volume) : double.NaN;
 
     /// <summary>The centre of mass: of the volume for a solid, of the area otherwise; null when
     /// the geometry has neither.</summary>
-    public static Point3d? Centroid(GeometryBase g)
-    {
-        if (IsSolid(g))
-        {
-            VolumeMassProperties vmp = g is Mesh m ? VolumeMassProperties.Compute(m)
-                                     : Measurable(g) is Brep b ? VolumeMassProperties.Compute(b) : null;
-            if (vmp != null) return vmp.Centroid;
-        }
-        AreaMassProperties amp = g switch
-        {
-            Curve c => c.IsClosed ? AreaMassProperties.Compute(c) : null,
-            Mesh m => AreaMassProperties.Compute(m),
-            _ => Measurable(g) is Brep b ? AreaMassProperties.Compute(b) : null,
-        };
-        return amp?.Centroid;
-    }
+    public static Point3d? Centroid(GeometryBase g) => VolumeProps(g)?.Centroid ?? AreaProps(g)?.Centroid;
 
     public static double AreaOf(RhinoObject o) => Area(o?.Geometry);
     public static double VolumeOf(RhinoObject o) => Volume(o?.Geometry);
