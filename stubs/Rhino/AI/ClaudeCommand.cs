@@ -6,8 +6,6 @@ namespace Rhino.AI
 {
   public sealed class ClaudeCommand : Command
   {
-    public ClaudeCommand() { AiPanelPlugIn.EnsureLoaded(); }
-
     public override string EnglishName => "Claude";
 
     protected override Result RunCommand(RhinoDoc doc, RunMode mode)

@@ -127,7 +127,7 @@ namespace Rhino.Commands
       if (r != Result.Success) return r;
       if ((r = CommandLine.Point("Point to move to", out var to)) != Result.Success) return r;
       var xform = Transform.Translation(to - from);
-      int moved = selected.Count(o => doc.Objects.Transform(o, xform, true) != Guid.Empty);
+      int moved = selected.Count(o => doc.Objects.Transform(o, xform));
       RhinoApp.WriteLine("Moved " + moved + (moved == 1 ? " object" : " objects") + " by " + CommandLine.Text(Point3d.Origin + (to - from)) + ".");
       return moved > 0 ? Result.Success : Result.Failure;
     }
