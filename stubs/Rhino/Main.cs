@@ -21,7 +21,6 @@ namespace Rhino
 
     internal static int Main(string[] args)
     {
-      Start(args.Length > 0 ? Assembly.LoadFrom(Path.GetFullPath(args[0])) : null);
       new Thread(() =>
       {
         string line;
@@ -29,6 +28,7 @@ namespace Rhino
         Lines.CompleteAdding();
       }) { IsBackground = true }.Start();
       RhinoApp.InputReader = new LineReader();
+      Start(args.Length > 0 ? Assembly.LoadFrom(Path.GetFullPath(args[0])) : null);
       string next;
       while ((next = NextLine()) != null && !IsExit(next)) Run(next);
       PumpFor(0.5);
