@@ -74,7 +74,7 @@ namespace Rhino.UI
       Remove(dock, panelId);
       LastDock[panelId] = dock.Id;
       Opened.Remove(panelId);
-      if (Created.TryGetValue(panelId, out var panel)) Lifecycle(panel, false);
+      if (Created.TryGetValue(panelId, out var panel)) HeadlessEto.Unload(panel as Eto.Forms.Control);
     }
 
     public static bool IsPanelVisible(Guid panelId) => DockOf(panelId) != null;
@@ -111,7 +111,7 @@ namespace Rhino.UI
       Opened.Add(panelId);
       if (!Created.TryGetValue(panelId, out var panel) && Registered.TryGetValue(panelId, out var type))
         Created[panelId] = panel = Make(type);
-      if (panel != null) Lifecycle(panel, true);
+      if (panel != null) HeadlessEto.Load(panel as Eto.Forms.Control);
     }
 
     static void Remove(DockBar dock, Guid panelId)
@@ -129,15 +129,6 @@ namespace Rhino.UI
       return withSerial != null
         ? withSerial.Invoke(new object[] { RhinoDoc.ActiveDoc?.RuntimeSerialNumber ?? 0u })
         : Activator.CreateInstance(type);
-    }
-
-    // A shown Eto control is loaded, a hidden one unloaded, as a real window does (Eto keeps these triggers for platforms).
-    static void Lifecycle(object panel, bool load)
-    {
-      if (!(panel is Eto.Forms.Control c)) return;
-      foreach (var name in load ? new[] { "TriggerPreLoad", "TriggerLoad", "TriggerLoadComplete" } : new[] { "TriggerUnLoad" })
-        try { typeof(Eto.Forms.Control).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(EventArgs) }, null)?.Invoke(c, new object[] { EventArgs.Empty }); }
-        catch (TargetInvocationException) { }
     }
   }
 
