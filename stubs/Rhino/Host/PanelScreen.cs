@@ -21,7 +21,7 @@ namespace Rhino
       "                        or containing it), else its number\n" +
       "  !pick <item>          pick the first item with that text in any drop-down\n" +
       "  !tick <text>          tick or untick the check box with that text\n" +
-      "  !type <text>          type into the first text box (its whole text)\n" +
+      "  !type [N] <text>      type into text box N as numbered by !show (its whole text); the first without N\n" +
       "  !help                 this list\n";
 
     // Carries out one '!' line on the open panel (or the given one) and returns what it prints.
@@ -51,7 +51,10 @@ namespace Rhino
           box.Checked = box.Checked != true;
           return "";
         case "type":
-          var text = shown.Select(s => s.Control).OfType<TextBox>().FirstOrDefault(t => t.Enabled && !t.ReadOnly);
+          var boxes = shown.Select(s => s.Control).OfType<TextBox>().ToList();
+          int at = arg.IndexOf(' ');
+          if (at > 0 && int.TryParse(arg.Substring(0, at), out int n) && n >= 1 && n <= boxes.Count) { boxes = boxes.Skip(n - 1).ToList(); arg = arg.Substring(at + 1).Trim(); }
+          var text = boxes.FirstOrDefault(t => t.Enabled && !t.ReadOnly);
           if (text == null) return "No text box is showing.\n";
           text.Text = arg;
           return "";
@@ -75,7 +78,7 @@ namespace Rhino
     static string Show(List<(Control Control, int Depth)> shown)
     {
       var sb = new StringBuilder();
-      int drops = 0, top = shown.Where(s => !(s.Control is Container) || s.Control is Drawable).Select(s => s.Depth).DefaultIfEmpty().Min();
+      int drops = 0, boxes = 0, top = shown.Where(s => !(s.Control is Container) || s.Control is Drawable).Select(s => s.Depth).DefaultIfEmpty().Min();
       foreach (var (c, depth) in shown)
       {
         string pad = new string(' ', Math.Max(0, depth - top) * 2);
@@ -86,7 +89,7 @@ namespace Rhino
           case Button b: line = "[" + b.Text + "]"; break;
           case LinkButton l: line = "<" + l.Text + ">"; break;
           case CheckBox x: line = (x.Checked == true ? "[x] " : "[ ] ") + x.Text; break;
-          case TextBox t: line = "{" + t.Text + "}" + (t.Text.Length == 0 && t.PlaceholderText.Length > 0 ? "  " + t.PlaceholderText : ""); break;
+          case TextBox t: line = "text box " + (++boxes) + ": {" + t.Text + "}" + (t.Text.Length == 0 && t.PlaceholderText.Length > 0 ? "  " + t.PlaceholderText : ""); break;
           case TextArea t: line = "{" + t.Text + "}"; break;
           case ImageView _: line = "(picture)"; break;
           case DropDown d:
