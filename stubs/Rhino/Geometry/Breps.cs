@@ -411,7 +411,7 @@ namespace Rhino.Geometry
     public static Brep CreateFromSphere(Sphere sphere)
     {
       if (!(sphere.Radius > 0)) return null;
-      return new Brep(new[] { BrepFace.Grid(sphere.At, Cylinder.Steps(0, 2 * Math.PI, 256), Cylinder.Steps(-Math.PI / 2, Math.PI / 2, 128)) }).Orient();
+      return new Brep(new[] { BrepFace.Grid(sphere.At, Cylinder.Steps(0, 2 * Math.PI, 96), Cylinder.Steps(-Math.PI / 2, Math.PI / 2, 48)) }).Orient();
     }
     public static Brep CreateFromRevSurface(RevSurface surface, bool capStart, bool capEnd)
     {
