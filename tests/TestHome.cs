@@ -1,0 +1,51 @@
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using LearnRhino9;
+
+// The plug-in keeps static state (caches, the session instance), so tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>Points the plug-in's data folder at a fresh temp folder before anything reads it,
+/// so no test touches the real user profile, and builds sessions from small course packs.</summary>
+static class TestHome
+{
+    static string _dir;
+
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        _dir = Path.Combine(Path.GetTempPath(), "lr9-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(_dir);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dir);
+        if (!Paths.Root.StartsWith(_dir, StringComparison.Ordinal))
+            throw new InvalidOperationException("The data folder is not the test folder: " + Paths.Root);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(_dir, true); } catch { } };
+    }
+
+    /// <summary>Empties the data folder, then writes each pack (JSON with ' for ") as Courses/name.</summary>
+    public static void Fresh(params (string Name, string Json)[] packs)
+    {
+        if (Directory.Exists(Paths.Root)) Directory.Delete(Paths.Root, true);
+        Directory.CreateDirectory(Paths.CoursesFolder);
+        foreach (var (name, json) in packs) File.WriteAllText(Path.Combine(Paths.CoursesFolder, name), Q(json));
+    }
+
+    /// <summary>A session (no document, no panel) over the given packs, with progress from an empty folder.</summary>
+    public static TutorSession Session(params (string, string)[] packs)
+    {
+        Fresh(packs);
+        var s = (TutorSession)Activator.CreateInstance(typeof(TutorSession), nonPublic: true);
+        s.Reload();
+        return s;
+    }
+
+    public static string Q(string json) => json.Replace('\'', '"');
+
+    public static JsonElement Json(string json) => JsonDocument.Parse(Q(json)).RootElement.Clone();
+
+    public static DateTime Today => DateTime.Now.Date;
+
+    public static string DaysAgo(int n) => Game.Day(Today.AddDays(-n));
+}
