@@ -80,9 +80,9 @@ public class GameTests
     [InlineData("0 1 2 3 4", 5, 5, 0, 0, 0, false, 2)]              // unbroken
     [InlineData("0 1 2 5 6", 5, 5, 0, 0, 0, false, 0)]              // two days off in seven: kept
     [InlineData("0 1 2 6 7", 3, 3, 0, 0, 0, false, 2)]              // three off breaks; a run of 2 is not banked
-    [InlineData("0 1 2 6 7 8 9 10", 8, 8, 0, 0, 0, false, 2)]       // run of 5 banked, earned back by 3 days
+    [InlineData("0 1 2 10 11 12 13 14", 8, 8, 0, 0, 0, false, 2)]   // run of 5 banked, earned back on the 7th day
     [InlineData("1 2 6 7 8 9 10", 2, 5, 5, 1, 4, false, 1)]         // still owed one day, by 7 days after the break
-    [InlineData("0 1 2 16 17 18 19 20", 3, 5, 0, 0, 0, false, 2)]   // bank lapsed after its seven days
+    [InlineData("0 1 2 11 12 13 14 15", 3, 5, 0, 0, 0, false, 2)]   // third day came on the 8th: lapsed
     [InlineData("3 4 5", 3, 3, 0, 0, 0, true, 0)]                   // a third day off today would break it
     public void DailyStreakAllowsTwoDaysOffInSevenAndEarnsBackABrokenRun(string days, int len, int best,
         int earnBack, int left, int by, bool atRisk, int restLeft)
