@@ -15,13 +15,13 @@ public class ProgressTests
         a.Done.Add("L/1"); a.Skipped.Add("L/3"); a.Score["L/1"] = 10; a.Best["L"] = 120;
         a.Badges["first-step"] = "2024-05-02"; a.DayPoints["2024-05-02"] = 40; a.Bonus["k"] = 20; a.Hinted.Add("L/1");
         a.Save();
-        b.Done.Add("L/3"); b.Score["L/1"] = 7; b.Best["L"] = 90; b.Badges["first-step"] = "2024-06-01";
+        b.Done.Add("L/3"); b.Score["L/1"] = 12; b.Best["L"] = 90; b.Badges["first-step"] = "2024-06-01";
         b.DayPoints["2024-05-02"] = 30; b.Bonus["k"] = 5; b.Missed.Add("L/2"); b.StreakTarget = 3; b.DailyGoal = 100;
         b.Save();
         var c = Progress.Load();
         Assert.Equal(new[] { "L/1", "L/3" }, c.Done.OrderBy(x => x));
         Assert.Empty(c.Skipped);                    // done here, so the disk's skip is dropped
-        Assert.Equal((10, 90, 40, 20), (c.Score["L/1"], c.Best["L"], c.DayPoints["2024-05-02"], c.Bonus["k"]));
+        Assert.Equal((12, 90, 40, 20), (c.Score["L/1"], c.Best["L"], c.DayPoints["2024-05-02"], c.Bonus["k"]));
         Assert.Equal("2024-05-02", c.Badges["first-step"]);
         Assert.Equal((true, true, 3, 100), (c.Hinted.Contains("L/1"), c.Missed.Contains("L/2"), c.StreakTarget, c.DailyGoal));
     }
