@@ -8,7 +8,7 @@ public class CurriculumTests
 {
     static List<Course> Load(List<string> warnings)
     {
-        Fresh(("a.json", "{'id':'alpha','title':'Alpha','order':20,'fields':['modeling','Modeling','all']," +
+        Fresh(("a.json", "{'id':'alpha','title':'Alpha','order':20,'fields':['modeling','Modeling']," +
                 "'parts':[{'first':'a3','title':'Second'},{'first':'nope'}],'lessons':[" +
                 "{'id':'A1','steps':[{'text':'read'},{'id':'draw','check':{'type':'command','name':'Line'}}]}," +
                 "{'title':'no id','steps':[{'text':'x'}]}," +

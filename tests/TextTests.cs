@@ -8,10 +8,10 @@ public class TextTests
     [Fact]
     public void PlainTurnsAnAgentsMarkdownIntoPlainText()
     {
-        string md = "## Next step\r\n\r\n- Use **Box** or __Cylinder__, *then* join: a*b*c stays\n" +
+        string md = "## Next step\r\n\r\n- Use **Box** or __Cylinder__, *then* join: a*b*c and 2*x* stay\n" +
                     "* see [the guide](https://x.org) or [https://y.org](https://y.org)\n---\n\n\n" +
                     "Type `Join`.\n```\n  **kept** as code\n```\n";
-        Assert.Equal("Next step\n\n• Use Box or Cylinder, then join: a*b*c stays\n" +
+        Assert.Equal("Next step\n\n• Use Box or Cylinder, then join: a*b*c and 2*x* stay\n" +
                      "• see the guide (https://x.org) or https://y.org\n\nType Join.\n      **kept** as code", AiText.Plain(md));
     }
 
@@ -51,7 +51,7 @@ public class TextTests
     [InlineData("1,234.56", "1234.56")]
     [InlineData("1,234,567", "1234567")]
     [InlineData("1.234.567", "1234567")]
-    [InlineData("12.", "12")]                   // a trailing separator is no decimal mark
+    [InlineData("It is 3,5.", "3.5")]           // a trailing separator is no decimal mark
     [InlineData("-2.5e3", "-2500")]
     [InlineData("12 34", "12")]                 // not a group of three: first number only
     [InlineData("about ten", "")]
@@ -74,6 +74,7 @@ public class TextTests
     [InlineData("{'value':200}", "201.5", "wrong")]
     [InlineData("{'value':200,'tol':2}", "201.5", "pass")]  // an explicit tolerance is absolute
     [InlineData("{'value':30,'supplementary':true}", "150", "pass")]
+    [InlineData("{'value':30}", "150", "wrong")]
     [InlineData("{'correct':'Top'}", "top", "pass")]
     [InlineData("{'correct':'Top'}", "Front", "wrong")]
     [InlineData("{'accept':['Control point']}", "control-point", "pass")]
@@ -93,6 +94,6 @@ public class TextTests
     [InlineData("NURBS curves", "NURBS curve")]          // an acronym keeps its form
     [InlineData("copies", "copy")]
     [InlineData("branches", "branch")]
-    [InlineData("brass bus", "brass bus")]
+    [InlineData("brass gas pipes", "brass gas pipe")]       // -ss and short words stay
     public void SingularReadsALabelForOne(string label, string one) => Assert.Equal(one, Checks.Singular(label));
 }
