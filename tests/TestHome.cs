@@ -7,7 +7,7 @@ using LearnRhino9;
 // The plug-in keeps static state (caches, the session instance), so tests run one at a time.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
-/// <summary>Points the plug-in's data folder at a fresh temp folder before anything reads it,
+/// <summary>Points the plug-in's data folder at a fresh folder before anything reads it,
 /// so no test touches the real user profile, and builds sessions from small course packs.</summary>
 static class TestHome
 {
@@ -16,12 +16,13 @@ static class TestHome
     [ModuleInitializer]
     internal static void Init()
     {
-        _dir = Path.Combine(Path.GetTempPath(), "lr9-tests-" + Guid.NewGuid().ToString("N"));
+        // Under the test output folder, cleared at each start, so a run never leaves folders behind.
+        _dir = Path.Combine(AppContext.BaseDirectory, "test-home");
+        if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
         Directory.CreateDirectory(_dir);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dir);
         if (!Paths.Root.StartsWith(_dir, StringComparison.Ordinal))
             throw new InvalidOperationException("The data folder is not the test folder: " + Paths.Root);
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(_dir, true); } catch { } };
     }
 
     /// <summary>Empties the data folder, then writes each pack (JSON with ' for ") as Courses/name.</summary>
