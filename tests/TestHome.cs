@@ -1,22 +1,54 @@
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
+using System.Text.Json;
+using LearnRhino9;
 
+// The plug-in keeps static state (caches, the session instance), so tests run one at a time.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
-// The plug-in keeps its files under the local application data folder: the tests point it at a
-// temporary one, so the user's own progress is never read or written.
+/// <summary>Points the plug-in's data folder at a fresh folder before anything reads it,
+/// so no test touches the real user profile, and builds sessions from small course packs.</summary>
 static class TestHome
 {
-    public static readonly string Root = Path.Combine(Path.GetTempPath(), "lr9-tests-" + Guid.NewGuid().ToString("N"));
+    static string _dir;
 
     [ModuleInitializer]
     internal static void Init()
     {
-        Directory.CreateDirectory(Root);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Root);
-        Environment.SetEnvironmentVariable("LOCALAPPDATA", Root);
+        // Under the test output folder, cleared at each start, so a run never leaves folders behind.
+        _dir = Path.Combine(AppContext.BaseDirectory, "test-home");
+        if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
+        Directory.CreateDirectory(_dir);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dir);
+        if (!Paths.Root.StartsWith(_dir, StringComparison.Ordinal))
+            throw new InvalidOperationException("The data folder is not the test folder: " + Paths.Root);
     }
+
+    /// <summary>Empties the data folder, then writes each pack (JSON with ' for ") as Courses/name.</summary>
+    public static void Fresh(params (string Name, string Json)[] packs)
+    {
+        if (Directory.Exists(Paths.Root)) Directory.Delete(Paths.Root, true);
+        Directory.CreateDirectory(Paths.CoursesFolder);
+        foreach (var (name, json) in packs) File.WriteAllText(Path.Combine(Paths.CoursesFolder, name), Q(json));
+    }
+
+    /// <summary>A session (no document, no panel) over the given packs, with progress from an empty folder.</summary>
+    public static TutorSession Session(params (string, string)[] packs)
+    {
+        Fresh(packs);
+        var s = (TutorSession)Activator.CreateInstance(typeof(TutorSession), nonPublic: true);
+        s.Reload();
+        return s;
+    }
+
+    public static string Q(string json) => json.Replace('\'', '"');
+
+    public static JsonElement Json(string json) => JsonDocument.Parse(Q(json)).RootElement.Clone();
+
+    public static DateTime Today => DateTime.Now.Date;
+
+    public static string DaysAgo(int n) => Game.Day(Today.AddDays(-n));
 }
 
 // The stand-in Rhino started once for the whole run, as its Main does: the plug-in is loaded, its
