@@ -19,7 +19,8 @@ public class CurriculumTests
               ("c.json", "{'title':'gamma','order':10,'fields':'Rendering','lessons':[" +
                 "{'id':'a1','steps':[{'text':'dup'}]},{'id':'G1','steps':[{'text':'g'}]}]}"),
               ("d.json", "{'id':'delta','lessons':[{'id':'D1'}]}"));
-        return CurriculumLoader.LoadAll(warnings);
+        // The built-in packs load too; these tests look at the dropped-in ones.
+        return CurriculumLoader.LoadAll(warnings).Where(c => !c.Source.StartsWith("built-in")).ToList();
     }
 
     [Fact]
@@ -58,9 +59,10 @@ public class CurriculumTests
         var warnings = new List<string>();
         var courses = Load(warnings);
         var fields = CurriculumLoader.LoadFields(courses, warnings);
-        Assert.Equal(new[] { "all", "Rendering", "modeling" }, fields.Select(f => f.Id));
-        Assert.Equal(new[] { "alpha" }, fields[2].CourseIds);                 // named twice, listed once
-        Assert.Equal(new[] { "alpha" }, CurriculumLoader.CoursesIn(fields[2], courses).Select(c => c.Id));
+        // fields.json's own fields first, then those only a course names
+        Assert.Equal(new[] { "all", "modeling", "drafting", "Rendering" }, fields.Select(f => f.Id));
+        Assert.Equal(new[] { "basics", "alpha" }, fields[1].CourseIds);       // named twice, listed once
+        Assert.Equal(new[] { "alpha" }, CurriculumLoader.CoursesIn(fields[1], courses).Select(c => c.Id));
         var all = CurriculumLoader.CoursesIn(fields[0], courses);
         Assert.Equal(courses, all);
         Assert.NotSame(courses, all);

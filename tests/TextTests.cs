@@ -61,9 +61,10 @@ public class TextTests
     [Fact]
     public void APointNeedsAtLeastTwoNumbers()
     {
-        // The coordinates themselves are held by the stand-in Point3d; only the rule is checked here.
-        Assert.True(Checks.TryParsePoint("2500 4700", out _));
-        Assert.True(Checks.TryParsePoint("-800,900,0", out _));
+        Assert.True(Checks.TryParsePoint("2500 4700", out var p));
+        Assert.Equal((2500.0, 4700.0, 0.0), (p.X, p.Y, p.Z));              // z is 0 when not given
+        Assert.True(Checks.TryParsePoint("-800,900,5,7", out p));
+        Assert.Equal((-800.0, 900.0, 5.0), (p.X, p.Y, p.Z));               // the first three only
         Assert.False(Checks.TryParsePoint("7 mm", out _));
         Assert.False(Checks.TryParsePoint(" ", out _));
     }
