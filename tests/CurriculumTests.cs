@@ -20,7 +20,9 @@ public class CurriculumTests
                 "{'id':'a1','steps':[{'text':'dup'}]},{'id':'G1','steps':[{'text':'g'}]}]}"),
               ("d.json", "{'id':'delta','lessons':[{'id':'D1'}]}"));
         // The built-in packs load too; these tests look at the dropped-in ones.
-        return CurriculumLoader.LoadAll(warnings).Where(c => !c.Source.StartsWith("built-in")).ToList();
+        var courses = CurriculumLoader.LoadAll(warnings).Where(c => !c.Source.StartsWith("built-in")).ToList();
+        NoPacks();
+        return courses;
     }
 
     [Fact]

@@ -39,8 +39,12 @@ static class TestHome
         Fresh(packs);
         var s = (TutorSession)Activator.CreateInstance(typeof(TutorSession), nonPublic: true);
         s.Reload();
+        NoPacks();
         return s;
     }
+
+    /// <summary>Takes the packs away again, so the shared session of the job tests never loads them.</summary>
+    public static void NoPacks() => Directory.Delete(Paths.CoursesFolder, true);
 
     public static string Q(string json) => json.Replace('\'', '"');
 

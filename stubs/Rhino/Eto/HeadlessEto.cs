@@ -35,7 +35,7 @@ namespace Rhino.UI
     static readonly ConcurrentQueue<Action> Queue = new ConcurrentQueue<Action>();
     static readonly Dictionary<UITimer, DateTime> Timers = new Dictionary<UITimer, DateTime>();
     static readonly HashSet<Drawable> Dirty = new HashSet<Drawable>();
-    static readonly HashSet<Control> Loaded = new HashSet<Control>();
+    static readonly HashSet<Control> Loaded = new HashSet<Control>(), Attached = new HashSet<Control>();
     static int _loopThread = -1;
 
     // Sets the headless platform and an Eto Application (once); the calling thread is the host's loop.
@@ -109,7 +109,11 @@ namespace Rhino.UI
       if (c == null || !Loaded.Add(c)) return;
       c.Size = new Size(width, height);
       foreach (var k in Tree(c).Skip(1)) if (k.Width != width) k.Width = width;
-      c.AttachNative();
+      // Eto attaches a control once; a panel shown again after it was closed is loaded again.
+      if (!Attached.Add(c))
+        foreach (var name in new[] { "TriggerPreLoad", "TriggerLoad", "TriggerLoadComplete" })
+          typeof(Control).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)?.Invoke(c, new object[] { EventArgs.Empty });
+      else c.AttachNative();
     }
 
     internal static void Unload(Control c)
