@@ -25,13 +25,6 @@ namespace Rhino.ApplicationSettings
 
     public static bool IsAlias(string alias) => alias != null && Aliases.ContainsKey(alias);
     public static string GetMacro(string alias) => alias != null && Aliases.TryGetValue(alias, out var m) ? m : null;
-    /// <summary>Adds or replaces an alias (what the Options page for aliases does).</summary>
-    internal static bool Add(string alias, string macro)
-    {
-      if (string.IsNullOrWhiteSpace(alias) || macro == null) return false;
-      Aliases[alias.Trim()] = macro;
-      return true;
-    }
   }
 
   [Flags]

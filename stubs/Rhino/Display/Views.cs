@@ -38,17 +38,6 @@ namespace Rhino.Display
         .OfType<DetailViewObject>().Where(d => d.Attributes.ViewportId == MainViewport.Id).ToArray();
     }
 
-    /// <summary>Adds a detail to the page looking like the named standard view (Top, Front, Right, Perspective).</summary>
-    internal DetailViewObject AddDetailView(string projection)
-    {
-      var doc = MainViewport.Document;
-      var vp = RhinoViewport.Standard(projection, doc);
-      if (vp == null || doc == null) return null;
-      var d = new DetailViewObject { Viewport = vp };
-      var attrs = new ObjectAttributes { LayerIndex = doc.Layers.CurrentLayerIndex, Space = ActiveSpace.PageSpace, ViewportId = MainViewport.Id };
-      doc.Objects.Add(d, new DetailView { PageToModelRatio = vp.IsParallelProjection ? 1.0 : 0.0 }, attrs);
-      return d;
-    }
   }
 
   public partial class RhinoViewport
@@ -102,8 +91,6 @@ namespace Rhino.Display
     public bool IsPerspectiveProjection { get => !_parallel; set => _parallel = !value; }
     public DisplayModeDescription DisplayMode { get; set; }
     public Plane ConstructionPlane() => _cplane;
-    /// <summary>Sets the viewport's construction plane (what the CPlane command does).</summary>
-    internal void SetConstructionPlane(Plane plane) => _cplane = plane;
 
     // The camera's frame: unit direction, right and up, in plain numbers.
     void Frame(out double[] d, out double[] r, out double[] u)
@@ -297,15 +284,5 @@ namespace Rhino.DocObjects.Tables
     public RhinoPageView[] GetPageViews() => _views.OfType<RhinoPageView>().ToArray();
     public void Redraw() { }
 
-    /// <summary>A new layout page of the given size in page units (what the Layout command makes); it becomes the active view.</summary>
-    internal RhinoPageView AddPageView(string title, double pageWidth, double pageHeight)
-    {
-      var vp = RhinoViewport.Standard("Top", _doc);
-      vp.Name = title;
-      var page = new RhinoPageView(vp) { PageName = title, PageWidth = pageWidth, PageHeight = pageHeight };
-      _views.Add(page);
-      ActiveView = page;
-      return page;
-    }
   }
 }

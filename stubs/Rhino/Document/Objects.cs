@@ -169,8 +169,6 @@ namespace Rhino.DocObjects.Tables
     // ------------------------------------------------------------------ modes
 
     public bool Hide(Guid objectId, bool ignoreLayerMode) => SetMode(FindId(objectId), o => o.IsHidden = true);
-    /// <summary>Shows a hidden object again.</summary>
-    internal bool Show(Guid objectId) => SetMode(FindId(objectId), o => o.IsHidden = false);
     public bool Lock(Guid objectId, bool ignoreLayerMode) => SetMode(FindId(objectId), o => o.IsLocked = true);
     public bool Unlock(RhinoObject obj, bool ignoreLayerMode) => SetMode(obj, o => o.IsLocked = false);
 
@@ -196,25 +194,6 @@ namespace Rhino.DocObjects.Tables
       return true;
     }
 
-    /// <summary>Brings a deleted object back, as undo does, raising UndeleteRhinoObject.</summary>
-    internal bool Undelete(RhinoObject obj)
-    {
-      if (obj == null || !obj.IsDeleted || obj.Document != _doc) return false;
-      obj.IsDeleted = false;
-      _doc.OnUndelete();
-      return true;
-    }
-
-    /// <summary>Gives an object new geometry, raising ReplaceRhinoObject.</summary>
-    internal bool Replace(Guid objectId, GeometryBase geometry)
-    {
-      var o = FindId(objectId);
-      if (o == null || o.IsDeleted || geometry == null) return false;
-      o.Geometry = geometry;
-      _doc.OnReplace();
-      return true;
-    }
-
     /// <summary>Moves, turns or scales an object in place and raises ReplaceRhinoObject (what Move, Rotate and Scale do).</summary>
     internal bool Transform(RhinoObject obj, Transform xform)
     {
@@ -223,27 +202,6 @@ namespace Rhino.DocObjects.Tables
       else if (obj.Geometry == null || !obj.Geometry.Transform(xform)) return false;
       _doc.OnReplace();
       return true;
-    }
-
-    /// <summary>Gives an object a copy of new attributes, raising ModifyObjectAttributes.</summary>
-    internal bool ModifyAttributes(RhinoObject obj, ObjectAttributes newAttributes, bool quiet)
-    {
-      if (obj == null || obj.IsDeleted || newAttributes == null) return false;
-      obj.Attributes = newAttributes.Duplicate();
-      _doc.OnModifyAttributes();
-      return true;
-    }
-
-    /// <summary>Puts objects into a group (a change of their attributes in Rhino).</summary>
-    internal void AddToGroup(int groupIndex, IEnumerable<Guid> ids)
-    {
-      foreach (var id in ids)
-      {
-        var o = FindId(id);
-        if (o == null || o.IsDeleted || o.Groups.Contains(groupIndex)) continue;
-        o.Groups.Add(groupIndex);
-        _doc.OnModifyAttributes();
-      }
     }
 
     // ------------------------------------------------------------------ adding

@@ -72,10 +72,6 @@ namespace Rhino
       return true;
     }
 
-    /// <summary>Raises EndOpenDocument, as Rhino does after reading a file into this document.</summary>
-    internal void RaiseEndOpenDocument(bool merge, bool reference) =>
-      EndOpenDocument?.Invoke(null, new DocumentOpenEventArgs { Document = this, Merge = merge, Reference = reference });
-
     public static event EventHandler<DocumentEventArgs> ActiveDocumentChanged;
     public static event EventHandler<DocumentOpenEventArgs> EndOpenDocument;
     public static event EventHandler<DocumentEventArgs> NewDocument;
@@ -93,7 +89,6 @@ namespace Rhino
     internal void OnLayerTable() { Modified = true; LayerTableEvent?.Invoke(this, new LayerTableEventArgs()); }
     internal void OnAdd() { Modified = true; AddRhinoObject?.Invoke(this, new RhinoObjectEventArgs()); }
     internal void OnDelete() { Modified = true; DeleteRhinoObject?.Invoke(this, new RhinoObjectEventArgs()); }
-    internal void OnUndelete() { Modified = true; UndeleteRhinoObject?.Invoke(this, new RhinoObjectEventArgs()); }
     internal void OnReplace() { Modified = true; ReplaceRhinoObject?.Invoke(this, new RhinoReplaceObjectEventArgs()); }
     internal void OnModifyAttributes() { Modified = true; ModifyObjectAttributes?.Invoke(this, new RhinoModifyObjectAttributesEventArgs()); }
     internal void OnSelect() => SelectObjects?.Invoke(this, new RhinoObjectSelectionEventArgs());

@@ -168,18 +168,6 @@ namespace Rhino.DocObjects.Tables
       return true;
     }
 
-    /// <summary>Deletes a layer that is not current and holds no objects, and its sublayers with it.</summary>
-    internal bool Delete(int layerIndex)
-    {
-      var l = this[layerIndex];
-      if (l == null || l.IsDeleted || InTree(_current, x => x == l)) return false;
-      var doomed = _layers.Where(x => !x.IsDeleted && InTree(x.Index, y => y == l)).ToList();
-      if (doomed.Any(x => _doc.Objects.GetObjectList(new ObjectEnumeratorSettings { HiddenObjects = true, IncludeLights = true, LayerIndexFilter = x.Index }).Any())) return false;
-      foreach (var x in doomed) x.IsDeleted = true;
-      _doc.OnLayerTable();
-      return true;
-    }
-
     // Is the test true of the layer or any of its parents?
     bool InTree(int index, Func<Layer, bool> test)
     {
@@ -245,14 +233,6 @@ namespace Rhino.DocObjects.Tables
 
     public DimensionStyle Current { get; internal set; }
 
-    /// <summary>Adds a style; false when its name is empty or taken.</summary>
-    internal bool Add(DimensionStyle style)
-    {
-      if (style == null || string.IsNullOrWhiteSpace(style.Name) || _styles.Any(s => !s.IsDeleted && string.Equals(s.Name, style.Name, StringComparison.OrdinalIgnoreCase))) return false;
-      _styles.Add(style);
-      return true;
-    }
-
     public IEnumerator<DimensionStyle> GetEnumerator() => _styles.Where(s => !s.IsDeleted).GetEnumerator();
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
   }
@@ -307,15 +287,6 @@ namespace Rhino.DocObjects.Tables
 
     public int Find(string groupName) => _names.FindIndex(n => string.Equals(n, groupName, StringComparison.OrdinalIgnoreCase));
 
-    /// <summary>A new group holding the objects; an empty name gets the next "GroupNN" name.</summary>
-    internal int Add(RhinoDoc doc, string name, IEnumerable<Guid> objectIds)
-    {
-      if (string.IsNullOrWhiteSpace(name)) name = "Group" + (_names.Count + 1).ToString("00");
-      if (Find(name) >= 0) return -1;
-      _names.Add(name);
-      doc.Objects.AddToGroup(_names.Count - 1, objectIds ?? Enumerable.Empty<Guid>());
-      return _names.Count - 1;
-    }
   }
 
   public partial class NamedConstructionPlaneTable
@@ -326,14 +297,5 @@ namespace Rhino.DocObjects.Tables
 
     public int Find(string name) => _planes.FindIndex(p => string.Equals(p.Key, name, StringComparison.OrdinalIgnoreCase));
 
-    /// <summary>Saves a plane under a name, replacing one of the same name; returns its index.</summary>
-    internal int Add(string name, Plane plane)
-    {
-      if (string.IsNullOrWhiteSpace(name)) return -1;
-      int i = Find(name);
-      if (i >= 0) { _planes[i] = new KeyValuePair<string, Plane>(name, plane); return i; }
-      _planes.Add(new KeyValuePair<string, Plane>(name, plane));
-      return _planes.Count - 1;
-    }
   }
 }

@@ -253,7 +253,6 @@ namespace Rhino.Geometry
     internal Brep(IEnumerable<BrepFace> faces, double tol = 0) { F = faces.Where(f => f != null).ToList(); Tol = tol; Build(); }
     public BrepFaceList Faces => new BrepFaceList(this);
     public BrepEdgeList Edges => new BrepEdgeList(this);
-    public BrepLoopList Loops { get { var l = new BrepLoopList(); foreach (var f in F) l.AddRange(f.Loops); return l; } }
 
     // Edges: every loop piece (split at kinks) matched with the pieces of other loops that lie on it.
     internal void Build()

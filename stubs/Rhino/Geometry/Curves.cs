@@ -256,7 +256,6 @@ namespace Rhino.Geometry
   {
     internal List<Point3d> Pts;
     public PolylineCurve(IEnumerable<Point3d> points) { Pts = points.ToList(); }
-    public int PointCount => Pts.Count;
     public Point3d Point(int index) => Pts[index];
     internal override Interval Dom => new Interval(0, Math.Max(1, Pts.Count - 1));
     internal override Point3d Eval(double t)
@@ -290,7 +289,6 @@ namespace Rhino.Geometry
     public ArcCurve(Circle circle) { Arc = new Arc(circle.Plane, circle.Radius, 2 * Math.PI); }
     public Arc Arc { get; set; }
     public double Radius => Arc.Radius;
-    public bool IsCompleteCircle => Arc.IsCircle;
     internal override Interval Dom => new Interval(0, Arc.Angle);
     internal override Point3d Eval(double t) => Arc.PointAt(t);
     internal override Vector3d D1(double t) { var p = Arc.Plane; return (p.XAxis * -Math.Sin(t) + p.YAxis * Math.Cos(t)) * Arc.Radius; }
@@ -446,7 +444,6 @@ namespace Rhino.Geometry
     internal PolyCurve(IEnumerable<Curve> segs) { Segs = new List<Curve>(); foreach (var s in segs) Append(s); }
     public bool Append(Curve curve) { if (curve is PolyCurve pc) Segs.AddRange(pc.Segs.Select(s => s.Dup())); else Segs.Add(curve.Dup()); return true; }
     public int SegmentCount => Segs.Count;
-    public Curve SegmentCurve(int index) => Segs[index];
     double Start(int i) { double s = 0; for (int j = 0; j < i; j++) s += Segs[j].Dom.Length; return s; }
     (Curve, double) Find(double t)
     {

@@ -24,7 +24,6 @@ namespace Rhino.Geometry
       return Of(Enumerable.Range(1, Math.Max(0, p.Count - 2)).Select(i => { var t = new Tri(p[0], p[i], p[i + 1], 1); t.S = t.Av * n < 0 ? -1 : 1; return t; }));
     }
     public static AreaMassProperties Compute(Brep brep) => brep == null ? null : Of(brep.F.SelectMany(f => f.Tris()));
-    public static AreaMassProperties Compute(Surface surface) => surface == null ? null : Compute(surface.ToBrep());
     public static AreaMassProperties Compute(Mesh mesh) => mesh == null ? null : Of(mesh.Tris());
   }
 
@@ -45,7 +44,6 @@ namespace Rhino.Geometry
       return Math.Abs(v) < 1e-300 ? null : new VolumeMassProperties { Volume = v, Centroid = new Point3d(x / (2 * v), y / (2 * v), z / (2 * v)) };
     }
     public static VolumeMassProperties Compute(Brep brep) => brep == null || !brep.IsSolid ? null : Of(brep.F.SelectMany(f => f.Tris()));
-    public static VolumeMassProperties Compute(Surface surface) => surface == null ? null : Compute(surface.ToBrep());
     public static VolumeMassProperties Compute(Mesh mesh) => mesh == null || !mesh.IsClosed ? null : Of(mesh.Tris());
   }
 }

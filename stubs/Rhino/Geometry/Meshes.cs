@@ -224,7 +224,6 @@ namespace Rhino.Geometry
       return before - m.Fc.Count;
     }
     public int QuadCount => m.Fc.Count(f => f.IsQuad);
-    public int TriangleCount => m.Fc.Count(f => !f.IsQuad);
   }
 
   public partial class MeshVertexNormalList

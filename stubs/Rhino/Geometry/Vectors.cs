@@ -95,7 +95,6 @@ namespace Rhino.Geometry
     internal Point3d PointAt(double u, double v, double w) => Origin + XAxis * u + YAxis * v + ZAxis * w;
     internal Point3d Local(Point3d p) { var d = p - Origin; return new Point3d(d * XAxis, d * YAxis, d * ZAxis); }
     internal double Dist(Point3d p) => (p - Origin) * ZAxis;
-    internal Plane Flipped => new Plane { Origin = Origin, XAxis = YAxis, YAxis = XAxis, ZAxis = -ZAxis };
     internal Plane Xf(Transform x)
     {
       var o = x.Apply(Origin);
@@ -219,7 +218,6 @@ namespace Rhino.Geometry
     public double Length => T1 - T0;
     public double Mid => 0.5 * (T0 + T1);
     public double ParameterAt(double normalizedParameter) => T0 + normalizedParameter * (T1 - T0);
-    public double NormalizedParameterAt(double t) => T1 == T0 ? 0 : (t - T0) / (T1 - T0);
   }
 
   public partial struct Line
@@ -245,7 +243,6 @@ namespace Rhino.Geometry
     public Point3d Center { get => Plane.Origin; set { var p = Plane; p.Origin = value; Plane = p; } }
     public double Radius { get; set; }
     public Vector3d Normal => Plane.ZAxis;
-    public double Circumference => 2 * Math.PI * Math.Abs(Radius);
     public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
   }
 
@@ -273,7 +270,6 @@ namespace Rhino.Geometry
     public double Length => Math.Abs(Radius * Angle);
     public Point3d StartPoint => PointAt(0);
     public Point3d EndPoint => PointAt(Angle);
-    public Point3d MidPoint => PointAt(Angle / 2);
     public bool IsCircle => Math.Abs(Math.Abs(Angle) - 2 * Math.PI) < 1e-9;
     internal Point3d PointAt(double a) => Plane.PointAt(Radius * Math.Cos(a), Radius * Math.Sin(a));
   }
@@ -342,7 +338,6 @@ namespace Rhino.Geometry
     public int C { get; set; }
     public int D { get; set; }
     public bool IsQuad => C != D;
-    public bool IsTriangle => C == D;
     internal int[] Corners => IsQuad ? new[] { A, B, C, D } : new[] { A, B, C };
   }
 
@@ -350,7 +345,6 @@ namespace Rhino.Geometry
   {
     public Polyline() { }
     public Polyline(IEnumerable<Point3d> points) : base(points) { }
-    public int SegmentCount => Math.Max(0, Count - 1);
     public bool IsClosed => Count > 3 && this[0].DistanceTo(this[Count - 1]) <= 1e-12 * Math.Max(1, this[0].V.Length);
   }
 }
