@@ -49,6 +49,14 @@ namespace Rhino.Commands
       }
     }
 
+    // Asks for a centre, then a radius above zero.
+    internal static Result CentreRadius(string what, out Point3d centre, out double radius)
+    {
+      radius = 0;
+      var r = Point("Center of " + what, out centre);
+      return r != Result.Success ? r : Positive("Radius", out radius);
+    }
+
     internal static Result Added(Guid id, string made)
     {
       if (id == Guid.Empty) { RhinoApp.WriteLine("Couldn't add the " + made.Split(' ')[0].ToLowerInvariant() + "."); return Result.Failure; }
@@ -77,9 +85,8 @@ namespace Rhino.Commands
     public override string EnglishName => "Circle";
     protected override Result RunCommand(RhinoDoc doc, RunMode mode)
     {
-      var r = CommandLine.Point("Center of circle", out var c);
+      var r = CommandLine.CentreRadius("circle", out var c, out var radius);
       if (r != Result.Success) return r;
-      if ((r = CommandLine.Positive("Radius", out var radius)) != Result.Success) return r;
       return CommandLine.Added(doc.Objects.AddCurve(new ArcCurve(new Circle(new Plane(c, new Vector3d(0, 0, 1)), radius)), CommandLine.OnCurrentLayer(doc)),
         "Circle at " + CommandLine.Text(c) + ", radius " + CommandLine.Num(radius) + ".");
     }
@@ -90,9 +97,8 @@ namespace Rhino.Commands
     public override string EnglishName => "Sphere";
     protected override Result RunCommand(RhinoDoc doc, RunMode mode)
     {
-      var r = CommandLine.Point("Center of sphere", out var c);
+      var r = CommandLine.CentreRadius("sphere", out var c, out var radius);
       if (r != Result.Success) return r;
-      if ((r = CommandLine.Positive("Radius", out var radius)) != Result.Success) return r;
       return CommandLine.Added(doc.Objects.AddBrep(Brep.CreateFromSphere(new Sphere(c, radius)), CommandLine.OnCurrentLayer(doc)),
         "Sphere at " + CommandLine.Text(c) + ", radius " + CommandLine.Num(radius) + ".");
     }
