@@ -72,4 +72,17 @@ public class CurriculumTests
         empty.CourseIds.Add("gone");
         Assert.Equal(courses, CurriculumLoader.CoursesIn(empty, courses));    // nothing loaded: show everything
     }
+
+    [Fact]
+    public void TheBuiltInPacksLoadWithNoWarningsInTheirFieldsAndParts()
+    {
+        Fresh();
+        var warnings = new List<string>();
+        var courses = CurriculumLoader.LoadAll(warnings);
+        var fields = CurriculumLoader.LoadFields(courses, warnings);
+        Assert.Empty(warnings);
+        Assert.Equal(new[] { "basics", "drafting" }, courses.Select(c => c.Id));
+        Assert.Equal(new[] { "L1-01 L1-02 L1-03", "L1-04 L1-05" }, courses[0].Parts.Select(p => string.Join(" ", p.Lessons.Select(l => l.Id))));
+        Assert.Equal(new[] { "drafting" }, CurriculumLoader.CoursesIn(fields.Single(f => f.Id == "drafting"), courses).Select(c => c.Id));
+    }
 }
