@@ -55,8 +55,7 @@ namespace Rhino.Commands
 
   public partial class CommandStyleAttribute : Attribute
   {
-    public CommandStyleAttribute(Style styles) { Styles = styles; }
-    internal Style Styles { get; }
+    public CommandStyleAttribute(Style styles) { }
   }
 
   public partial class CommandEventArgs : EventArgs

@@ -26,8 +26,7 @@ namespace Rhino.Commands
         string s = "";
         var got = RhinoGet.GetString(prompt, false, ref s);
         if (got != Result.Success) return got;
-        if (string.IsNullOrWhiteSpace(s)) return Result.Cancel; // Enter with nothing typed ends the command, as in Rhino
-        var parts = (s ?? "").Split(',');
+        var parts = s.Split(',');
         var v = new double[3];
         if ((parts.Length == 2 || parts.Length == 3) && parts.Select((p, i) => double.TryParse(p.Trim(), NumberStyles.Float, Inv, out v[i])).All(ok => ok))
         { point = new Point3d(v[0], v[1], v[2]); return Result.Success; }
@@ -43,10 +42,17 @@ namespace Rhino.Commands
         string s = "";
         var got = RhinoGet.GetString(prompt, false, ref s);
         if (got != Result.Success) { value = 0; return got; }
-        if (string.IsNullOrWhiteSpace(s)) { value = 0; return Result.Cancel; }
-        if (double.TryParse((s ?? "").Trim(), NumberStyles.Float, Inv, out value) && value > 0) return Result.Success;
+        if (double.TryParse(s.Trim(), NumberStyles.Float, Inv, out value) && value > 0) return Result.Success;
         RhinoApp.WriteLine("Type a number above zero.");
       }
+    }
+
+    // Asks for a point until it passes the test, saying why when it doesn't.
+    internal static Result Point(string prompt, out Point3d point, Func<Point3d, bool> ok, string why)
+    {
+      Result r;
+      while ((r = Point(prompt, out point)) == Result.Success && !ok(point)) RhinoApp.WriteLine(why);
+      return r;
     }
 
     // Asks for a centre, then a radius above zero.
@@ -72,9 +78,7 @@ namespace Rhino.Commands
     {
       var r = CommandLine.Point("Start of line", out var a);
       if (r != Result.Success) return r;
-      Point3d b;
-      while ((r = CommandLine.Point("End of line", out b)) == Result.Success && b == a) RhinoApp.WriteLine("The end must differ from the start.");
-      if (r != Result.Success) return r;
+      if ((r = CommandLine.Point("End of line", out var b, p => p != a, "The end must differ from the start.")) != Result.Success) return r;
       return CommandLine.Added(doc.Objects.AddCurve(new LineCurve(a, b), CommandLine.OnCurrentLayer(doc)),
         "Line from " + CommandLine.Text(a) + " to " + CommandLine.Text(b) + " (length " + CommandLine.Num(a.DistanceTo(b)) + ").");
     }
@@ -111,10 +115,8 @@ namespace Rhino.Commands
     {
       var r = CommandLine.Point("First corner of box", out var a);
       if (r != Result.Success) return r;
-      Point3d b;
-      while ((r = CommandLine.Point("Opposite corner of box", out b)) == Result.Success && (a.X == b.X || a.Y == b.Y || a.Z == b.Z))
-        RhinoApp.WriteLine("The opposite corner must differ in x, y and z.");
-      if (r != Result.Success) return r;
+      if ((r = CommandLine.Point("Opposite corner of box", out var b, p => a.X != p.X && a.Y != p.Y && a.Z != p.Z,
+        "The opposite corner must differ in x, y and z.")) != Result.Success) return r;
       var min = new Point3d(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Min(a.Z, b.Z));
       var max = new Point3d(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y), Math.Max(a.Z, b.Z));
       return CommandLine.Added(doc.Objects.AddBrep(Brep.CreateFromBox(new BoundingBox(min, max)), CommandLine.OnCurrentLayer(doc)),
