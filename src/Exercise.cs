@@ -459,9 +459,10 @@ internal static class Exercise {
         double angle = J.Num(op, "angle", 0) * Math.PI / 180.0;
 
         foreach (var p in places) {
-            var xf = Rhino.Geometry.Transform.Translation(p - basePt);
+            // The definition keeps its pieces relative to the base point, which is its origin.
+            var xf = Rhino.Geometry.Transform.Translation(p - Point3d.Origin);
             if (Math.Abs(angle) > 1e-12)
-                xf = xf * Rhino.Geometry.Transform.Rotation(angle, Vector3d.ZAxis, basePt);
+                xf = xf * Rhino.Geometry.Transform.Rotation(angle, Vector3d.ZAxis, Point3d.Origin);
             Guid id = doc.Objects.AddInstanceObject(defIndex, xf, ia2);
             if (id != Guid.Empty) ids.Add(id);
         }

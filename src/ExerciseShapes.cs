@@ -108,6 +108,9 @@ internal static class ExerciseShapes
             {
                 var m = BaseMesh(op);
                 if (m == null) break;
+                // Welds coincident vertices first, as for "mesh", so the cage is one piece and only
+                // its true open edges count as boundary.
+                m.Vertices.CombineIdentical(true, true);
                 // A SubD gets only the stretch; noise and damage apply to the "mesh" op alone.
                 Stretch(m, op);
                 var subd = SubD.CreateFromMesh(m);
@@ -607,7 +610,7 @@ internal static class ExerciseShapes
                 // A "from" below the bottom is stepped up without adding planes that miss the
                 // object.
                 if (at >= lo - 1e-9)
-                    planes.Add(new Plane(new Point3d(axis == "x" ? at : 0, axis == "y" ? at : 0, axis == "z" ? at : 0), normal));
+                    planes.Add(new Plane(new Point3d(axis == "x" ? at : 0, axis == "y" ? at : 0, axis != "x" && axis != "y" ? at : 0), normal));
                 at += spacing;
             }
         }

@@ -20,6 +20,7 @@ namespace LearnRhino9
             public string Text;
             public Image Icon;       // null when this word is not a command
             public bool BreakBefore;
+            public int BlankLinesBefore;
             public float X, Y, TextWidth;
         }
 
@@ -62,6 +63,7 @@ namespace LearnRhino9
             _lineHeight = Math.Max(lh, _iconSize);
 
             var lines = _text.Replace("\r", "").Split('\n');
+            int blank = 0;
             for (int li = 0; li < lines.Length; li++)
             {
                 bool first = true;
@@ -79,10 +81,13 @@ namespace LearnRhino9
                         Text = m.Value,
                         Icon = icon,
                         BreakBefore = first && li > 0,
+                        BlankLinesBefore = first ? blank : 0,
                         TextWidth = Font.MeasureString(m.Value).Width,
                     });
                     first = false;
                 }
+                // A line with no words is a blank line, kept as space before the next word.
+                blank = first && li > 0 ? blank + 1 : 0;
             }
 
             // Hidden when there is only whitespace, so an empty block takes up no room.
@@ -125,7 +130,7 @@ namespace LearnRhino9
                 // wrapping forever.
                 if (w.BreakBefore || (!lineStart && x + gap + run > limit))
                 {
-                    x = 0; y += _lineHeight + _lineGap; lineStart = true;
+                    x = 0; y += (_lineHeight + _lineGap) * (1 + w.BlankLinesBefore); lineStart = true;
                 }
                 if (!lineStart) x += gap;
                 w.X = x; w.Y = y;

@@ -46,6 +46,7 @@ namespace LearnRhino9
     bool _updating, _hintOpen;
     Step _shownStep;
     bool _shownFinished;
+    Bitmap _picture;                    // The finished card's picture, disposed when the card is rebuilt.
     string _fieldSig = "", _courseSig = "", _lessonSig = "";
     List<Part> _shownParts = new List<Part>();
     string _answerDraft = "";           // What you've typed or picked on the step you're on.
@@ -427,6 +428,7 @@ namespace LearnRhino9
         StopThemeWatch();
         StopAnim();
         StopNoteTimer();
+        _picture?.Dispose();
       }
       base.Dispose(disposing);
     }
@@ -464,9 +466,9 @@ namespace LearnRhino9
       _objectives.Restyle();
       if (_askButton != null) WithIcon(_askButton, "AI");  // The sparkle goes white or black with the theme.
       _header.Invalidate();
-      // Clearing _shownStep makes Refresh rebuild the step card, because its labels took their
-      // colours when they were built.
-      _shownStep = null;      // Rebuild the step card so its colours follow the theme.
+      // The step card is rebuilt here, because its labels took their colours when they were built.
+      // The step is the same, so the typed draft and the open hint are kept.
+      _stepHost.Content = BuildStepCard();
       Refresh();
     }
 
@@ -1421,9 +1423,10 @@ namespace LearnRhino9
         try
         {
           // A picture that can't be loaded is left out. The rest of the card still builds.
+          _picture?.Dispose();
           card.Items.Add(new ImageView
           {
-            Image = new Bitmap(pic),
+            Image = _picture = new Bitmap(pic),
             Height = 170
           });
         }

@@ -222,4 +222,15 @@ public class CheckRuleTests
         Assert.Empty(after.Select(o => o.Id).Intersect(before.Select(o => o.Id)));
         Assert.Equal(4, Doc.Objects.GetObjectList(new ObjectEnumeratorSettings { LockedObjects = false }).Count());
     }
+
+    [Fact]
+    public void BlockInstancesPutTheBasePointAtEachPlaceAndTurnAboutIt()
+    {
+        DocKit.Empty();
+        var op = TestHome.Json("{'op':'block','name':'RulePost','base':[10,0,0],'items':[{'op':'box','min':[10,0,0],'max':[12,2,5]}],'at':[[30,0,0]],'angle':90}");
+        var xf = ((InstanceObject)Doc.Objects.FindId(Exercise.AddOp(Doc, "block", op, new ObjectAttributes()).Single())).InstanceXform;
+        // The base point and (12,0,0), as the definition keeps them, land at the place and a quarter turn about it.
+        Assert.True(xf.Apply(Point3d.Origin).DistanceTo(P(30, 0)) < 1e-9, xf.Apply(Point3d.Origin).ToString());
+        Assert.True(xf.Apply(P(2, 0)).DistanceTo(P(30, 2)) < 1e-9, xf.Apply(P(2, 0)).ToString());
+    }
 }

@@ -108,6 +108,25 @@ public class PanelJobTests
   }
 
   [Fact]
+  public void ThemeSwitchKeepsTheTypedAnswerAndTheOpenHint()
+  {
+    Ui.At("L2-02");
+    Ui.Act("!type 1 12", "!click Show hint");
+    var colours = (System.Collections.Generic.Dictionary<string, object>)typeof(HeadlessHandler)
+      .GetField("_values", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+      .GetValue(Eto.Platform.Instance.CreateShared<Eto.Drawing.SystemColors.IHandler>());
+    colours["ControlBackground"] = Eto.Drawing.Colors.Black;  // the app turns dark
+    try
+    {
+      Ui.Pump(2.5);
+      var shown = Ui.Show();
+      Assert.Contains("{12}", shown);
+      Assert.Contains("<Hide hint>", shown);
+    }
+    finally { colours.Remove("ControlBackground"); Ui.Pump(2.5); }
+  }
+
+  [Fact]
   public void ChoiceAndSubmitAnswerAQuiz()
   {
     Ui.At("L1-02", 1);
