@@ -9,7 +9,7 @@ using System.Text.Json;
 namespace LearnRhino9;
 
 /// <summary>
-/// Exercise-layer additions (tools 17-31): the make_shapes dispatcher for every op that makes
+/// Exercise-layer additions: the Make dispatcher for every op that makes
 /// geometry -- text/dim/hatch, meshes with stretch/noise/holes, BaseMesh's shapes (box, sphere,
 /// cylinder, grid, surface, cage), SubD, points, faces, lofts/revolves/pipes/torus/sweeps,
 /// booleans, fillet/chamfer edges, joins/extrudes, shells, developable lofts, patches and
@@ -29,7 +29,7 @@ internal static class ExerciseShapes
         var output = new List<GeometryBase>();
         switch (kind)
         {
-            // ---- annotations (#17)
+            // ---- annotations
             case "text":
             {
                 string text = J.Str(op, "text", "");
@@ -79,7 +79,7 @@ internal static class ExerciseShapes
                 break;
             }
 
-            // ---- meshes, SubDs and their conversions (#18)
+            // ---- meshes, SubDs and their conversions
             case "mesh":
             {
                 var m = BaseMesh(op);
@@ -165,7 +165,7 @@ internal static class ExerciseShapes
                 break;
             }
 
-            // ---- raw points (#20): listed coordinates, plus an optional grid.
+            // ---- raw points: listed coordinates, plus an optional grid.
             case "points":
             {
                 var pts = J.PtList(op, "points");
@@ -181,7 +181,7 @@ internal static class ExerciseShapes
                 break;
             }
 
-            // ---- planar faces sewn into one solid (#22)
+            // ---- planar faces sewn into one solid
             case "faces":
             {
                 var breps = new List<Brep>();
@@ -206,7 +206,7 @@ internal static class ExerciseShapes
         // The two switches cover disjoint kinds, so at most one case runs for any op.
         switch (kind)
         {
-            // ---- lofts/revolves/pipes and the trickier solid ops (#23)
+            // ---- lofts/revolves/pipes and the trickier solid ops
             case "loft":
             {
                 var sections = new List<Curve>();
@@ -268,7 +268,7 @@ internal static class ExerciseShapes
                 break;
             }
 
-            // ---- booleans and the ops built on top of them (#24)
+            // ---- booleans and the ops built on top of them
             case "boolean":
             {
                 var a = Solids(op, "a", doc);
@@ -339,7 +339,7 @@ internal static class ExerciseShapes
                 break;
             }
 
-            // ---- joining and extruding (#26)
+            // ---- joining and extruding
             case "join":
             {
                 var made = Built(op, "of", doc);
@@ -393,7 +393,7 @@ internal static class ExerciseShapes
                 break;
             }
 
-            // ---- developable loft between two sections, with a rulings count (#30)
+            // ---- developable loft between two sections, with a rulings count
             case "devloft":
             {
                 // Developable loft sections are always open curves.
@@ -408,7 +408,7 @@ internal static class ExerciseShapes
                 break;
             }
 
-            // ---- a patch fitted through curves and points (#31)
+            // ---- a patch fitted through curves and points
             case "patch":
             {
                 var references = new List<GeometryBase>();
@@ -425,7 +425,7 @@ internal static class ExerciseShapes
                 break;
             }
 
-            // ---- cross sections of what was built (#27)
+            // ---- cross sections of what was built
             case "contours":
             {
                 foreach (var g in Built(op, "of", doc))
