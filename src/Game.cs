@@ -100,10 +100,10 @@ internal static class Game
         // rounds to 4 tasks, so 40 points. Math.Round rounds halves to even, so 2.5 tasks becomes
         // 20, not 30.
         int max = PathMax(s);
-        return RankShares.Select(r => new Rank { Name = r.Key, At = (int)Math.Round(r.Value * max / 10) * TaskPoints }).ToList();
+        return RankShares.Select(r => new Rank { Name = r.Name, At = (int)Math.Round(r.Share * max / TaskPoints) * TaskPoints }).ToList();
     }
 
-    private static readonly (string Key, double Value)[] RankShares = {
+    private static readonly (string Name, double Share)[] RankShares = {
         ("Starter", 0.0), ("Sketcher", 0.03), ("Drafter", 0.10), ("Modeller", 0.20),
         ("Surfacer", 0.32), ("Detailer", 0.46), ("Specialist", 0.62), ("Master", 0.85),
     };
@@ -344,19 +344,19 @@ internal static class Game
         }
         var today = DateTime.Now.Date;
         if (active.Count == 0) return info;
-        var h = active.Min();
+        var firstDay = active.Min();
         // Days recorded after today would otherwise start the loop past its end. Clamping to today
         // still runs the loop once.
-        if (h > today) h = today;
+        if (firstDay > today) firstDay = today;
         int run = 0, bank = 0, owed = 0;
-        var runStart = h;
+        var runStart = firstDay;
         DateTime bankedOn = DateTime.MinValue;
         // The daily streak is replayed from the earliest worked day through today. A run breaks
         // when more than RestDays are missed within the last seven days, counted from no earlier
         // than the run's start. For example, five worked days followed by three missed days break
         // on the third miss, and the run of 5 is banked. Three worked days within seven days of
         // that break then give 3 + 5 = 8.
-        for (var d = h; d <= today; d = d.AddDays(1))
+        for (var d = firstDay; d <= today; d = d.AddDays(1))
         {
             // Three worked days within the window, or the banked run is lost.
             if (bank > 0 && (d - bankedOn).TotalDays > EarnBackWindow) bank = 0;
@@ -376,8 +376,7 @@ internal static class Game
             }
             else if (run > 0 && d < today)
             {
-                bool restDay = MissedSince(d.AddDays(-6) > runStart ? d.AddDays(-6) : runStart, d) > RestDays;
-                if (restDay)
+                if (MissedSince(d.AddDays(-6) > runStart ? d.AddDays(-6) : runStart, d) > RestDays)
                 {
                     // A run of three days or more is banked
                     // against the seven days that follow.
@@ -433,12 +432,12 @@ internal static class Game
         info.Days = run;
         // At risk: today isn't worked yet, and the days left this week, today
         // included, are no more than the days still needed.
-        int short_ = target - info.WeekDone;
+        int daysNeeded = target - info.WeekDone;
         // Days left this week, today included. On a Wednesday this is next Monday minus Wednesday
         // = 5 days (Wednesday to Sunday).
         int daysLeft = (int)(thisWeek.AddDays(7) - today).TotalDays;
         // A week that still has enough days left, or a streak of zero, is never shown as at risk.
-        info.AtRisk = run > 0 && short_ > 0 && !active.Contains(today) && short_ >= daysLeft;
+        info.AtRisk = run > 0 && daysNeeded > 0 && !active.Contains(today) && daysNeeded >= daysLeft;
         return info;
     }
 
@@ -549,9 +548,8 @@ internal static class Game
             Met = x => Clean(x) >= 25 };
         yield return new Rule { Id = "own-25", Title = "On your own", Detail = "Do 25 tasks without opening a hint.",
             Met = x => OnYourOwn(x) >= 25 };
-        // CourseBonus is 100 here, the same count the badge's text asks for.
         yield return new Rule { Id = "own-100", Title = "Self-taught", Detail = "Do 100 tasks without opening a hint.",
-            Met = x => OnYourOwn(x) >= CourseBonus };
+            Met = x => OnYourOwn(x) >= 100 };
         yield return new Rule { Id = "quick", Title = "Quick study",
             Detail = "Finish a lesson of five or more steps in one go in under 10 minutes.",
             Met = x => x.Progress.Best.Any(kv => kv.Value < 10 * 60 && (x.FindLesson(kv.Key)?.Steps.Count ?? 0) >= 5) };
@@ -561,13 +559,11 @@ internal static class Game
             Met = x => StreakOf(x.Progress).InDays >= 3 };
         yield return new Rule { Id = "streak-7", Title = "Seven-day streak", Detail = "Keep a streak going for 7 days.",
             Met = x => StreakOf(x.Progress).InDays >= 7 };
-        // PerfectBonus is 30, which matches the thirty days in the title. InDays turns weekly
-        // streaks into days by multiplying weeks by 7.
+        // InDays turns weekly streaks into days by multiplying weeks by 7.
         yield return new Rule { Id = "streak-30", Title = "Thirty-day streak", Detail = "Keep a streak going for 30 days.",
-            Met = x => StreakOf(x.Progress).InDays >= PerfectBonus };
-        // PerfectBonus is 30, the number of days the badge text asks for.
+            Met = x => StreakOf(x.Progress).InDays >= 30 };
         yield return new Rule { Id = "regular", Title = "Regular",
-            Detail = "Practise on 30 different days within 90.", Met = x => ActiveDays90(x.Progress) >= PerfectBonus };
+            Detail = "Practise on 30 different days within 90.", Met = x => ActiveDays90(x.Progress) >= 30 };
 
         yield return new Rule { Id = "points-1000", Title = "1,000 points", Detail = "Reach 1,000 points.", Met = x => Points(x) >= 1000 };
         yield return new Rule { Id = "points-5000", Title = "5,000 points", Detail = "Reach 5,000 points.", Met = x => Points(x) >= 5000 };
@@ -575,8 +571,7 @@ internal static class Game
         // Distinct commands on the steps done.
         yield return new Rule { Id = "commands-25", Title = "25 commands", Detail = "Use 25 different commands in steps you've done.", Met = x => CommandsLearned(x) >= 25 };
         yield return new Rule { Id = "commands-50", Title = "50 commands", Detail = "Use 50 different commands in steps you've done.", Met = x => CommandsLearned(x) >= 50 };
-        // CourseBonus is 100, the number of commands the text names.
-        yield return new Rule { Id = "commands-100", Title = "100 commands", Detail = "Use 100 different commands in steps you've done.", Met = x => CommandsLearned(x) >= CourseBonus };
+        yield return new Rule { Id = "commands-100", Title = "100 commands", Detail = "Use 100 different commands in steps you've done.", Met = x => CommandsLearned(x) >= 100 };
         yield return new Rule { Id = "explorer", Title = "Explorer", Detail = "Do steps in five different courses.",
             Met = x => x.Courses.Count(c => c.Lessons.Any(l => l.Steps.Any(x.IsDone))) >= 5 };
         yield return new Rule { Id = "fixer", Title = "Fixer", Detail = "Do 20 steps in Problem solving.",

@@ -1366,7 +1366,7 @@ namespace LearnRhino9
         var hint = new LinkButton
         {
           Text = _hintOpen ? "Hide hint"
-            : (asked ? "Show hint" : "Show hint (the step then earns " + 7 + ", not " + 10 + ")")
+            : (asked ? "Show hint" : "Show hint (the step then earns " + Game.HintedPoints + ", not " + Game.TaskPoints + ")")
         };
         hint.Click += (o, e) => Safe(() =>
         {
@@ -1457,8 +1457,8 @@ namespace LearnRhino9
         int bonus = Game.LessonBonusFor(_s, l);
         string pts = Game.Number(gotPoints + bonus) + " points: " + gotPoints + " for the steps";
         if (bonus > 0) pts += starred == 3
-          ? ", " + 20 + " for finishing and " + 30 + " for a clean run."
-          : " and " + 20 + " for finishing.";
+          ? ", " + Game.LessonBonus + " for finishing and " + Game.PerfectBonus + " for a clean run."
+          : " and " + Game.LessonBonus + " for finishing.";
         else pts += ". No bonus with a skipped step.";
         card.Items.Add(Body(pts, false));
       }
@@ -1512,10 +1512,10 @@ namespace LearnRhino9
       if (part != null && !part.IsWholeCourse &&
           _lessonBadges.Any(b => b.Id == "part-" + l.Course.Id + "-" + (part.Index + 1)))
       {
-        card.Items.Add(new Label { Text = part.Name + " finished without a skip: " + 50 + " more points.", Wrap = WrapMode.Word, Font = SystemFonts.Bold(11), TextColor = Theme.Accent });
+        card.Items.Add(new Label { Text = part.Name + " finished without a skip: " + Game.PartBonus + " more points.", Wrap = WrapMode.Word, Font = SystemFonts.Bold(11), TextColor = Theme.Accent });
       }
       if (_lessonBadges.Any(b => b.Id == "course-" + l.Course.Id))
-        card.Items.Add(new Label { Text = l.Course.Title + " finished without a skip: " + 100 + " more points.", Wrap = WrapMode.Word, Font = SystemFonts.Bold(11), TextColor = Theme.Accent });
+        card.Items.Add(new Label { Text = l.Course.Title + " finished without a skip: " + Game.CourseBonus + " more points.", Wrap = WrapMode.Word, Font = SystemFonts.Bold(11), TextColor = Theme.Accent });
       // Celebrate on the card only.
       if (_lessonRank != null)
         card.Items.Add(new Label { Text = "New rank: " + _lessonRank + ".", Wrap = WrapMode.Word, Font = SystemFonts.Bold(11), TextColor = Theme.Accent });

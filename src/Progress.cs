@@ -35,7 +35,7 @@ sealed class Progress
     public string Field = "all";
 
     /// <summary>Points per day the student is aiming for.</summary>
-    public int DailyGoal = 50;
+    public int DailyGoal = Game.DefaultDailyGoal;
 
     /// <summary>On (default) — Ticks is a game; off — it is the plain checklist.</summary>
     public bool GameOn = true;
@@ -120,7 +120,7 @@ sealed class Progress
             p.Field = J.Str(root, "field", "all");
             // Goal and target pass through the Game checks on both read and write, so a
             // hand-edited value never survives out of range.
-            p.DailyGoal = Game.ValidGoal(J.Int(root, "dailyGoal", 50));
+            p.DailyGoal = Game.ValidGoal(J.Int(root, "dailyGoal", Game.DefaultDailyGoal));
             p.GameOn = J.Bool(root, "game", true);
             p.StreakTarget = Game.ValidTarget(J.Int(root, "streakTarget", 0));
 

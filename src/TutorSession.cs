@@ -425,9 +425,9 @@ namespace LearnRhino9
                 // the day's points once the claimed credits are known.
                 if (earned == 0 && Game.IsComeback(Progress) && !Progress.Bonus.ContainsKey("comeback:" + day))
                 {
-                    Progress.Bonus["comeback:" + day] = 20;
+                    Progress.Bonus["comeback:" + day] = Game.ComebackBonus;
                     now = Game.Points(this);
-                    Moments.Add("Welcome back: " + 20 + " points for coming back.");
+                    Moments.Add("Welcome back: " + Game.ComebackBonus + " points for coming back.");
                 }
 
                 Progress.Days.Add(day);
@@ -487,7 +487,7 @@ namespace LearnRhino9
                     {
                         // Earlier completions are credited at a flat 2 points for info steps and
                         // 10 for others.
-                        Progress.Score[s.Key] = s.IsInfo ? 2 : 10;
+                        Progress.Score[s.Key] = s.IsInfo ? Game.ReadPoints : Game.TaskPoints;
                         any = true;
                     }
             // Award is also run to grant badges the credited points now earn. Any result forces a
