@@ -143,8 +143,8 @@ namespace LearnRhino9
         // The fraction is clamped to 0..1, so the bar never draws outside itself.
         g.FillRectangle(Theme.Accent, 0, 0, _rankBar.Width * Math.Max(0f, Math.Min(1f, _rankFraction)), _rankBar.Height);
       };
-      _streakLine = new Label { TextColor = Theme.Muted, Font = SystemFonts.Default(BodyPadding), Wrap = WrapMode.Word };
-      _commandsLine = new Label { TextColor = Theme.Muted, Font = SystemFonts.Default(BodyPadding), Wrap = WrapMode.Word };
+      _streakLine = new Label { TextColor = Theme.Muted, Font = SystemFonts.Default(10), Wrap = WrapMode.Word };
+      _commandsLine = new Label { TextColor = Theme.Muted, Font = SystemFonts.Default(10), Wrap = WrapMode.Word };
       _galleryLink = Link("Your models", () =>
       {
         Directory.CreateDirectory(ModelPicture.GalleryFolder);
@@ -161,8 +161,7 @@ namespace LearnRhino9
 
       // Drop downs: your daily goal and how often you practise. On the start page
       // and in Settings, so you can set them before you've finished anything.
-      var goals = new[] { _goalDrop, _welcomeGoal };
-      foreach (var d in goals)
+      foreach (var d in new[] { _goalDrop, _welcomeGoal })
       {
         for (int k = 0; k < Game.Goals.Length; k++)
           d.Items.Add("Daily goal: " + Game.Goals[k] + " points (" + Game.GoalNames[k] + ")");
@@ -175,8 +174,7 @@ namespace LearnRhino9
             Safe(() => _s.SetDailyGoal(Game.Goals[goalIndex]));
         };
       }
-      var targets = new[] { _streakDrop, _welcomeStreak };
-      foreach (var d in targets)
+      foreach (var d in new[] { _streakDrop, _welcomeStreak })
       {
         // Items follow Game.StreakTargets in order, so the selected index maps straight back to a
         // target.
@@ -202,15 +200,15 @@ namespace LearnRhino9
       _welcome.Visible = false;
 
       _lessonTitle = new Label { Font = SystemFonts.Bold(15), Wrap = WrapMode.Word };
-      _lessonGuide = new Label { Font = SystemFonts.Default(BodyPadding), TextColor = Theme.Muted, Wrap = WrapMode.Word };
+      _lessonGuide = new Label { Font = SystemFonts.Default(10), TextColor = Theme.Muted, Wrap = WrapMode.Word };
       _lessonSummary = new Label { Wrap = WrapMode.Word };
-      _objectives = new IconText { TextColor = Theme.Muted, Font = SystemFonts.Default(BodyPadding) };
-      _setupStatus = new Label { TextColor = Theme.Muted, Font = SystemFonts.Default(BodyPadding), Wrap = WrapMode.Word };
-      _aiAvailability = new Label { TextColor = Theme.Muted, Font = SystemFonts.Default(BodyPadding), Wrap = WrapMode.Word };
-      _aiStatus = new Label { Font = SystemFonts.Default(BodyPadding), Wrap = WrapMode.Word };
+      _objectives = new IconText { TextColor = Theme.Muted, Font = SystemFonts.Default(10) };
+      _setupStatus = new Label { TextColor = Theme.Muted, Font = SystemFonts.Default(10), Wrap = WrapMode.Word };
+      _aiAvailability = new Label { TextColor = Theme.Muted, Font = SystemFonts.Default(10), Wrap = WrapMode.Word };
+      _aiStatus = new Label { Font = SystemFonts.Default(10), Wrap = WrapMode.Word };
 
-      _aiQuestion = new Label { TextColor = Theme.Muted, Font = SystemFonts.Default(BodyPadding), Wrap = WrapMode.Word };
-      _aiActivity = new Label { TextColor = Theme.Muted, Font = SystemFonts.Default(BodyPadding), Wrap = WrapMode.Word };
+      _aiQuestion = new Label { TextColor = Theme.Muted, Font = SystemFonts.Default(10), Wrap = WrapMode.Word };
+      _aiActivity = new Label { TextColor = Theme.Muted, Font = SystemFonts.Default(10), Wrap = WrapMode.Word };
       _aiAnswer = new Label { Wrap = WrapMode.Word };
       _aiStop = Link("Stop", StopReply);
       _aiCopy = Link("Copy", () => Copy(_answerText, "Answer copied."));
@@ -265,7 +263,7 @@ namespace LearnRhino9
       {
         Orientation = Orientation.Vertical,
         Spacing = 6,
-        Padding = new Padding(10, 8, 10, 12),
+        Padding = new Padding(BodyPadding, 8, BodyPadding, 12),
         HorizontalContentAlignment = HorizontalAlignment.Stretch,
         Items =
         {
@@ -589,7 +587,7 @@ namespace LearnRhino9
         VerticalContentAlignment = VerticalAlignment.Top,
         Items = { guide }
       };
-      var t = new TableLayout { Spacing = new Size(BodyPadding, 0) };
+      var t = new TableLayout { Spacing = new Size(10, 0) };
       t.Rows.Add(new TableRow(new TableCell(setup, false), new TableCell(guideCell, true)));
       return t;
     }
@@ -653,7 +651,7 @@ namespace LearnRhino9
       if (!GameOn)
       {
         g.DrawText(SystemFonts.Bold(15), Colors.White, 10, 6, "LEARN RHINO 9");
-        var subFont = SystemFonts.Default(BodyPadding);
+        var subFont = SystemFonts.Default(10);
         g.DrawText(subFont, Theme.HeaderSub, 10, 29, GameDraw.Fit(g, subFont, _headerSub, w - 20));
         PaintMap(g, 15, w - 10 - 5);
         g.FillRectangle(Theme.Track, 0, h - 5, w, 5);
@@ -690,21 +688,21 @@ namespace LearnRhino9
                  stack + bigSize.Height - 2, small);
 
       // Title on the left, progress down the right, between it and the ring.
-      float full = rx - 10;
+      float textRight = rx - 10;
       g.DrawText(SystemFonts.Bold(15), Colors.White, 10, 6, "LEARN RHINO 9");
 
       // The line under the title keeps the course name and where you are in it.
-      var sub = SystemFonts.Default(BodyPadding);
-      g.DrawText(sub, Theme.HeaderSub, 10, 29, GameDraw.Fit(g, sub, _headerSub, full - 10));
-      PaintMap(g, 15, full - 5);      // 5 px left for the progress bar.
+      var sub = SystemFonts.Default(10);
+      g.DrawText(sub, Theme.HeaderSub, 10, 29, GameDraw.Fit(g, sub, _headerSub, textRight - 10));
+      PaintMap(g, 15, textRight - 5);      // 5 px left for the progress bar.
 
       // The score counts up to the new total when a step is earned (Animate), and
       // the points gained fly up beside it and fade.
-      var pts = SystemFonts.Bold(BodyPadding);
-      string n = Game.Number(Math.Max(0, _shownPoints)) + " pts";
+      var pointsFont = SystemFonts.Bold(10);
+      string n = Game.Number(Math.Max(0, _shownPoints)) + " pointsFont";
       const float statY = 62;
-      g.DrawText(pts, Colors.White, 10, statY, n);
-      float afterN = 10 + g.MeasureString(pts, n).Width;
+      g.DrawText(pointsFont, Colors.White, 10, statY, n);
+      float afterN = 10 + g.MeasureString(pointsFont, n).Width;
       double t = (DateTime.Now - _gainAt).TotalSeconds;
       if (_gain > 0 && t < 1.4)
       {
@@ -716,7 +714,7 @@ namespace LearnRhino9
       }
       else
       {
-        g.DrawText(sub, Theme.HeaderSub, afterN, statY, GameDraw.Fit(g, sub, _headerStats, full - afterN));
+        g.DrawText(sub, Theme.HeaderSub, afterN, statY, GameDraw.Fit(g, sub, _headerStats, textRight - afterN));
       }
 
       g.FillRectangle(Theme.Track, 0, h - 5, w, 5);
@@ -763,17 +761,17 @@ namespace LearnRhino9
 
       for (int k = 0; k < visible; k++)
       {
-        var t = lessons[first + k];
+        var dotLesson = lessons[first + k];
         float x = x0 + k * sp;
-        _mapDots.Add(new KeyValuePair<float, Lesson>(x, t));
-        int s = Game.Stars(_s, t);
+        _mapDots.Add(new KeyValuePair<float, Lesson>(x, dotLesson));
+        int s = Game.Stars(_s, dotLesson);
         // The full-marks star is drawn only with the game on. Otherwise a three-star lesson gets
         // the same dot as any finished one.
         if (s == 3 && GameOn)                   // Full marks
           g.FillPolygon(Colors.White, GameDraw.Star(x, MapY, 5.5f));
         else if (s > 0)                         // Finished, a little way short
           g.FillEllipse(Colors.White, x - 4, 46, 8, 8);
-        else if (_s.LessonDoneCount(t) > 0)     // Started
+        else if (_s.LessonDoneCount(dotLesson) > 0)     // Started
           g.FillEllipse(Theme.Fill, x - 3.5f, 46.5f, 7, 7);
         else                                    // Not yet
         {
@@ -781,7 +779,7 @@ namespace LearnRhino9
           using (var pen = new Pen(Color.FromArgb(200, 222, 255, 170), 1))
             g.DrawEllipse(pen, x - 3.5f, 46.5f, 7, 7);
         }
-        if (t == lesson)                        // Where you are now
+        if (dotLesson == lesson)                        // Where you are now
         {
           using (var pen = new Pen(Colors.White, 1.5f))
             g.DrawEllipse(pen, x - 7, MapY - 7, 14, 14);
@@ -966,12 +964,12 @@ namespace LearnRhino9
       if (lesson != null && lesson.Part != null)
       {
         var part = lesson.Part;
-        int shown = part.Lessons.IndexOf(lesson) + 1;
+        int lessonNumber = part.Lessons.IndexOf(lesson) + 1;
         int toDo = part.Lessons.Count(l => !_s.IsLessonComplete(l));
         int done = part.Lessons.Count - toDo;
         _progress = _s.LessonFinished ? 1
           : lesson.Steps.Count > 0 ? (float)_s.LessonDoneCount(lesson) / lesson.Steps.Count : 0;
-        string sub = part.Name + "  |  lesson " + shown + " of " + part.Lessons.Count;
+        string sub = part.Name + "  |  lesson " + lessonNumber + " of " + part.Lessons.Count;
         if (toDo == 0) sub += ", all done";
         else if (done * 2 >= part.Lessons.Count) sub += ", " + toDo + " to go";
         _headerSub = sub;
@@ -1151,9 +1149,9 @@ namespace LearnRhino9
       int used = Game.CommandsLearned(_s);
       // FirstOrDefault gives 0 once every milestone is passed, and 0 drops the "next milestone"
       // words.
-      int next2 = Game.CommandMilestones.FirstOrDefault(m => m > used);
+      int nextMilestone = Game.CommandMilestones.FirstOrDefault(m => m > used);
       _commandsLine.Text = "Commands used in your steps: " + used +
-        (next2 > 0 ? ". Next milestone: " + next2 + "." : ".");
+        (nextMilestone > 0 ? ". Next milestone: " + nextMilestone + "." : ".");
 
       var all = Game.AllBadges(_s);
       int got = all.Count(b => b.Earned);
@@ -1176,7 +1174,7 @@ namespace LearnRhino9
       foreach (var b in all.Where(x => !x.Earned))
       {
         var l = Body("○ " + b.Title + ": " + b.Detail, true);
-        l.Font = SystemFonts.Default(BodyPadding);
+        l.Font = SystemFonts.Default(10);
         _badgeBox.Items.Add(l);
       }
       QueueFit();
@@ -1404,10 +1402,10 @@ namespace LearnRhino9
       int starred = Game.Stars(_s, l);
       // A skipped step counts only if it was never done afterwards.
       var skipped = l.Steps.Where(st => !_s.IsDone(st) && _s.IsSkipped(st)).ToList();
-      var unhanded = l.Steps.Where(st => !_s.IsHandled(st)).ToList();  // Steps not handled yet.
+      var unhandled = l.Steps.Where(st => !_s.IsHandled(st)).ToList();  // Steps not handled yet.
       // all is true when every step is handled. Until then the card asks for the rest instead of
       // giving stars.
-      bool all = unhanded.Count == 0;
+      bool all = unhandled.Count == 0;
       bool courseDone = Game.CourseComplete(_s, l.Course);
       var part = l.Part;
       bool partDone = part != null && Game.PartComplete(_s, part);
@@ -1437,7 +1435,7 @@ namespace LearnRhino9
       var hinted = l.Steps.Where(st => _s.Progress.Hinted.Contains(st.Key)).ToList();
       var missed = l.Steps.Where(st => _s.Progress.Missed.Contains(st.Key)).ToList();
       string verdict;
-      if (!all) verdict = StepList(unhanded) + (unhanded.Count == 1 ? " isn't" : " aren't") + " done yet. Finish " + (unhanded.Count == 1 ? "it" : "them") + " for the stars.";
+      if (!all) verdict = StepList(unhandled) + (unhandled.Count == 1 ? " isn't" : " aren't") + " done yet. Finish " + (unhandled.Count == 1 ? "it" : "them") + " for the stars.";
       else if (starred == 3) verdict = "Three stars: no hints, no skips, no wrong answers.";
       else if (starred == 2)
       {
@@ -1474,7 +1472,7 @@ namespace LearnRhino9
       if (GameOn) AddGameNews(card, l);
 
       // The "Do step" button goes to the first unhandled step, or else the first skipped one.
-      var redo = unhanded.Count > 0 ? unhanded[0] : skipped.Count > 0 ? skipped[0] : null;
+      var redo = unhandled.Count > 0 ? unhandled[0] : skipped.Count > 0 ? skipped[0] : null;
       if (redo != null)
         card.Items.Add(Row(Btn("Do step " + (redo.Index + 1), () => _s.OpenLesson(l, redo.Index, false))));
 
@@ -1706,7 +1704,7 @@ namespace LearnRhino9
               if (_disposed) return;
               if (ok && !review) _askBox.Text = "";
               if (ok && result.Length == 0) return;          // The panel has the detail
-              if (ok) ShowNote(result, Theme.Accent);
+              if (ok) ShowActivity(result, Theme.Accent);
               else { ClearExchange(true); SetText(_aiStatus, result); _aiStatus.TextColor = Theme.Text; }
               QueueFit();
             }),
@@ -1715,7 +1713,7 @@ namespace LearnRhino9
       {
         ShowQuestion(review ? "Check my model" : question.Trim());
         // Until the first reply arrives, show what the tutor said on starting.
-        if (!finished) ShowNote(started, Theme.Muted, busy: true);
+        if (!finished) ShowActivity(started, Theme.Muted, busy: true);
       }
       else
       {
@@ -1736,7 +1734,7 @@ namespace LearnRhino9
     }
 
     // A note in the exchange's activity line, busy while an answer is in flight.
-    void ShowNote(string note, Color colour, bool busy = false)
+    void ShowActivity(string note, Color colour, bool busy = false)
     {
       SetText(_aiActivity, note);
       _aiActivity.TextColor = colour;
