@@ -262,7 +262,7 @@ internal static class Checks
         string? tag = J.Str(spec, "tag", null);
         Vector3d? expect = J.Vec(spec, "delta");
         // The default tolerance is the document tolerance, but never below 0.05.
-        double needed = J.Num(spec, "tol", Math.Max(ctx.Tol, 0.05));
+        double tol = J.Num(spec, "tol", Math.Max(ctx.Tol, 0.05));
         bool all = J.Bool(spec, "all", false);
 
         var starts = ctx.State.Starts.Where(kv => ctx.StartMatches(kv.Value, tag)).ToList();
@@ -290,22 +290,22 @@ internal static class Checks
 
             var c = end.Center - start.Center;
             // For example, a tagged set 10 wide moved 20 along X with the original kept has an end
-            // span 30 wide. The span grows by 20, which exceeds needed, so the move is reported as
+            // span 30 wide. The span grows by 20, which exceeds tol, so the move is reported as
             // partial.
             var span = (end.Max - end.Min) - (start.Max - start.Min);
             // Moved as a whole: start/end spans must agree.
-            bool sameSize = Math.Abs(span.X) <= needed && Math.Abs(span.Y) <= needed && Math.Abs(span.Z) <= needed;
+            bool sameSize = Math.Abs(span.X) <= tol && Math.Abs(span.Y) <= tol && Math.Abs(span.Z) <= tol;
 
-            // Without a delta, any move larger than needed passes. With a delta, the centre move
-            // must fall within needed of it.
-            if (sameSize && (expect == null ? c.Length > needed : (c - expect.Value).Length <= needed))
+            // Without a delta, any move larger than tol passes. With a delta, the centre move
+            // must fall within tol of it.
+            if (sameSize && (expect == null ? c.Length > tol : (c - expect.Value).Length <= tol))
                 return CheckResult.Pass("Moved by " + V(c) + ".");
-            if (!sameSize && c.Length > needed)
+            if (!sameSize && c.Length > tol)
                 return CheckResult.Fail("Only some of it has moved, or a copy is left behind. Move all of it together"
                     + (expect != null ? ", by " + V(expect.Value) : "") + ".");
             if (expect == null)
                 return CheckResult.Fail("It hasn't moved yet.");
-            return CheckResult.Fail(c.Length <= needed
+            return CheckResult.Fail(c.Length <= tol
                 ? "It hasn't moved yet: it needs to move by " + V(expect.Value) + "."
                 : "Needs to move by " + V(expect.Value) + ". So far it's moved by " + V(c) + ".");
         }
@@ -321,7 +321,7 @@ internal static class Checks
             if (!Geo.TryBox(o, out BoundingBox end)) continue;
 
             var c = end.Center - s.Center;
-            if (expect != null ? (c - expect.Value).Length <= needed : c.Length > needed)
+            if (expect != null ? (c - expect.Value).Length <= tol : c.Length > tol)
                 return CheckResult.Pass("Moved by " + V(c) + ".");
 
             // The largest move seen is kept only to word the hint.
@@ -333,7 +333,7 @@ internal static class Checks
 
         if (expect == null)
             return CheckResult.Fail("It hasn't moved yet.");
-        return CheckResult.Fail(best.Length <= needed
+        return CheckResult.Fail(best.Length <= tol
             ? "It hasn't moved yet: it needs to move by " + V(expect.Value) + "."
             : "Needs to move by " + V(expect.Value) + ". Largest move so far: " + V(best) + ".");
     }
@@ -358,9 +358,9 @@ internal static class Checks
             if (o is null || o.IsDeleted) continue;
             if (!Geo.TryBox(o, out BoundingBox end)) continue;
 
-            Vector3d ds = end.Max - end.Min;
-            Vector3d s0 = kv.Value.Max - kv.Value.Min;
-            bool sizeDiff = (ds - s0).Length > tol;
+            Vector3d endSize = end.Max - end.Min;
+            Vector3d startSize = kv.Value.Max - kv.Value.Min;
+            bool sizeDiff = (endSize - startSize).Length > tol;
 
             // A change can keep the bounding box; for curves the length is the
             // other cheap discriminator.
@@ -534,9 +534,9 @@ internal static class Checks
             if (J.Bool(spec, "zoomed", false))
             {
                 // Either the camera distance to the target or the lens changes.
-                bool moved = Math.Abs(vp.CameraLocation.DistanceTo(vp.CameraTarget) - span) > span * 0.02
+                bool zoomed = Math.Abs(vp.CameraLocation.DistanceTo(vp.CameraTarget) - span) > span * 0.02
                           || Math.Abs(vp.Camera35mmLensLength - start.Lens) > 0.5;
-                if (!moved) return CheckResult.Fail("The " + name + " view hasn't zoomed yet.");
+                if (!zoomed) return CheckResult.Fail("The " + name + " view hasn't zoomed yet.");
             }
         }
 
@@ -565,7 +565,7 @@ internal static class Checks
             case "libraries":   id = Rhino.UI.PanelIds.Libraries; break;
             case "notes":       id = Rhino.UI.PanelIds.Notes; break;
             case "contexthelp": case "help": id = Rhino.UI.PanelIds.ContextHelp; break;
-            case "ai":          id = RhinoAiPanel; break;
+            case "ai":          id = AiTutor.RhinoAiPanelId; break;
             default:
                 if (!Guid.TryParse(J.Str(spec, "id", ""), out id))
                     return CheckResult.Fail("Unknown panel '" + name + "'. Use Skip.");
@@ -593,7 +593,7 @@ internal static class Checks
     private static Layer? FindLayer(RhinoDoc doc, string name, Lesson? lesson)
     {
         string? own = lesson != null ? Exercise.LayerPath(lesson) + "::" : null;
-        string root = "LEARN RHINO 9::";
+        string root = Exercise.ParentLayer + "::";
         Layer? mine = null, other = null;
         for (int i = 0; i < doc.Layers.Count; i++)
         {
@@ -765,8 +765,7 @@ internal static class Checks
         string? named = J.Str(spec, "named", null);
         if (named != null)
         {
-            int idx = ctx.Doc.NamedConstructionPlanes.Find(named);
-            if (idx < 0) return CheckResult.Fail("No named CPlane called " + named + " yet.");
+            if (ctx.Doc.NamedConstructionPlanes.Find(named) < 0) return CheckResult.Fail("No named CPlane called " + named + " yet.");
         }
 
         Vector3d? normal = J.Vec(spec, "normal");
@@ -878,11 +877,9 @@ internal static class Checks
     private static CheckResult Group(JsonElement spec, CheckContext ctx)
     {
         string? name = J.Str(spec, "name", null);
-        int? index = null;
         if (name != null)
         {
-            index = ctx.Doc.Groups.Find(name);
-            if (index < 0) return CheckResult.Fail("No group called " + name + " yet.");
+            if (ctx.Doc.Groups.Find(name) < 0) return CheckResult.Fail("No group called " + name + " yet.");
         }
 
         // With "tags", one group must be shared by objects of ALL the named tags.
@@ -1332,7 +1329,7 @@ internal static class Checks
     private static CheckResult LinetypeCheck(JsonElement spec, CheckContext ctx)
     {
         string name = J.Str(spec, "name", "");
-        foreach (Rhino.DocObjects.Linetype lt in ctx.Doc.Linetypes)
+        foreach (Linetype lt in ctx.Doc.Linetypes)
         {
             if (lt is null || lt.IsDeleted) continue;
             if (string.Equals(lt.Name, name, StringComparison.OrdinalIgnoreCase))
@@ -1508,11 +1505,11 @@ internal static class Checks
         {
             if (ctx.State.Snapshot.Contains(o.Id)) continue;
             if (o.Geometry is not Curve c || c == a || c == b) continue;
-            int l1 = BestJoint(a, c, tol, out _, out bool c1);
-            int l2 = BestJoint(b, c, tol, out _, out bool c2);
+            int l1 = BestJoint(a, c, tol, out _, out bool cEndAtA);
+            int l2 = BestJoint(b, c, tol, out _, out bool cEndAtB);
             // A blend must touch a and b with opposite ends of c. If one end of c touches both,
             // the curve does not bridge the gap and is skipped.
-            if (l1 < 0 || l2 < 0 || c1 == c2) continue;   // the same c end on both curves is no blend
+            if (l1 < 0 || l2 < 0 || cEndAtA == cEndAtB) continue;   // the same c end on both curves is no blend
             int lv = Math.Min(l1, l2);
             if (lv >= need) return CheckResult.Pass("The blend meets both curves with " + LevelName(lv) + " continuity.");
             best = Math.Max(best, lv);
@@ -1750,15 +1747,15 @@ internal static class Checks
 
     private static CheckResult AnyOf(JsonElement spec, CheckContext ctx)
     {
-        CheckResult? last = null;
+        CheckResult? firstFail = null;
         foreach (JsonElement c in J.Arr(spec, "checks"))
         {
             CheckResult r = Evaluate(c, ctx);
             if (r.Ok) return r;
             // ??= keeps the first failure, not the last, and an empty list fails.
-            last ??= r;
+            firstFail ??= r;
         }
-        return last ?? CheckResult.Fail("Nothing to check.");
+        return firstFail ?? CheckResult.Fail("Nothing to check.");
     }
 
     // --------------------------------------------------------------------
@@ -1832,13 +1829,13 @@ internal static class Checks
         // An explicit "tol" is absolute. Without it the tolerance is relative ("relTol", 0.5% by
         // default) and never below 0.01. An expected 200 allows ±1, and an expected 1 allows
         // ±0.01.
-        double tol2 = J.NumOpt(spec, "tol") ?? Math.Max(0.01, Math.Abs(expectedValue) * J.Num(spec, "relTol", 0.005));
+        double numberTol = J.NumOpt(spec, "tol") ?? Math.Max(0.01, Math.Abs(expectedValue) * J.Num(spec, "relTol", 0.005));
         bool supplementary = J.Bool(spec, "supplementary", false);
         foreach (double entered in candidates)
         {
             // With "supplementary", an angle may also be given as 180 degrees less.
-            if (Math.Abs(entered - expectedValue) <= tol2
-                || supplementary && Math.Abs(entered - (180 - expectedValue)) <= tol2)
+            if (Math.Abs(entered - expectedValue) <= numberTol
+                || supplementary && Math.Abs(entered - (180 - expectedValue)) <= numberTol)
                 return CheckResult.Pass("Correct. " + Cap(what) + " is " + J.Fmt(expectedValue) + ".");
         }
         return CheckResult.Wrong("Not quite. Run the command again and read the command line.");
@@ -1995,7 +1992,7 @@ internal static class Checks
             return found;
         }
 
-        JsonElement ar, w, h;
+        JsonElement ar, w, disp;
         if (J.TryProp(c, "area", out ar))
         {
             what = "the area";
@@ -2009,21 +2006,21 @@ internal static class Checks
             what = "the weight in grams";
             double volume = ComputeTarget(ctx, J.TryProp(w, "of", out var of) ? of : default, solid: true) is { } g ? Geo.Volume(g) : double.NaN;
             if (double.IsNaN(volume)) return false;
-            double cube = RhinoMath.UnitScale(ctx.Doc.ModelUnitSystem, UnitSystem.Millimeters);
+            double mmPerUnit = RhinoMath.UnitScale(ctx.Doc.ModelUnitSystem, UnitSystem.Millimeters);
             // The volume is converted to mm³ by cubing the unit scale, then divided by 1000 to
             // give cm³, so density acts per cm³. For example, 1000 mm³ at density 1 gives 1 g, and
-            // 1 cm³ modelled in centimetres (cube = 10) gives 1 g too.
-            value = volume * cube * cube * cube * J.Num(w, "density", 1) / 1000;   // grams
+            // 1 cm³ modelled in centimetres (mmPerUnit = 10) gives 1 g too.
+            value = volume * mmPerUnit * mmPerUnit * mmPerUnit * J.Num(w, "density", 1) / 1000;   // grams
             return true;
         }
 
-        if (J.TryProp(c, "displacement", out h) && h.ValueKind == JsonValueKind.Object)
+        if (J.TryProp(c, "displacement", out disp) && disp.ValueKind == JsonValueKind.Object)
         {
             what = "the displaced volume";
-            var geo = ComputeTarget(ctx, J.TryProp(h, "of", out var of) ? of : default, solid: true);
+            var geo = ComputeTarget(ctx, J.TryProp(disp, "of", out var of) ? of : default, solid: true);
             Brep? hull = geo is not null ? Geo.AsBrep(geo) : null;
             if (hull is null || !hull.IsSolid) return false;
-            value = VolumeBelow(hull, J.Num(h, "waterline", 0), Math.Max(ctx.Doc.ModelAbsoluteTolerance, 0.001));
+            value = VolumeBelow(hull, J.Num(disp, "waterline", 0), Math.Max(ctx.Doc.ModelAbsoluteTolerance, 0.001));
             return !double.IsNaN(value);
         }
 
@@ -2233,7 +2230,7 @@ internal static class Checks
         // the parse. A value already in the list is not added twice.
         var m = NumberRx.Match(t);
         if (m.Success &&
-            double.TryParse(m.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double v) &&
+            double.TryParse(m.Value, NumberStyles.Float, Inv, out double v) &&
             !list.Contains(v))
             list.Add(v);
     }
@@ -2253,7 +2250,7 @@ internal static class Checks
         double x = double.NaN, y = double.NaN, z = 0;
         for (int i = 0; i < Math.Min(3, nums.Count); i++)
         {
-            if (!double.TryParse(nums[i].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double v)) return false;
+            if (!double.TryParse(nums[i].Value, NumberStyles.Float, Inv, out double v)) return false;
             if (i == 0) x = v; else if (i == 1) y = v; else z = v;
         }
         p = new Point3d(x, y, z);
@@ -2280,8 +2277,6 @@ internal static class Checks
         { "vertices", "vertex" }, { "axes", "axis" }, { "outwards", "outwards" }, { "inwards", "inwards" },
         { "upwards", "upwards" }, { "downwards", "downwards" }, { "backwards", "backwards" }, { "forwards", "forwards" }
     };
-
-    private static readonly Guid RhinoAiPanel = new("fb948c98-5987-45a3-8dcb-2814ed77ee3b");
 
     private static readonly Regex NumberRx = new(@"[-+]?(\d+(\.\d*)?|\.\d+)([eE][-+]?\d+)?", RegexOptions.Compiled);
 

@@ -150,8 +150,7 @@ namespace LearnRhino9
             // A lesson outside the chosen field adds its own course to the list, keeping the
             // curriculum order.
             if (current?.Course == null || path.Contains(current.Course)) return path;
-            var kept = Courses.Where(c => path.Contains(c) || ReferenceEquals(c, current.Course)).ToList();
-            return kept;
+            return Courses.Where(c => path.Contains(c) || ReferenceEquals(c, current.Course)).ToList();
         }
 
         public IEnumerable<Lesson> FieldLessons => FieldCourses.SelectMany(c => c.Lessons);
@@ -350,8 +349,8 @@ namespace LearnRhino9
         /// If an accepted answer is waiting to move on, move now. Used before anything that must run
         /// against the next exercise.
         /// </summary>
-        /// <summary>True if a pending auto-advance was forced. Lets a command say so instead of silently
-        /// moving you on while you ask "what is this step?".</summary>
+        /// <returns>True if a pending auto-advance was forced. Lets a command say so instead of silently
+        /// moving you on while you ask "what is this step?".</returns>
         public bool AdvanceNowIfPending()
         {
             if (_advanceAt == 0) return false;
@@ -436,11 +435,11 @@ namespace LearnRhino9
                 Progress.DayPoints[day] = earned + (now - before);
 
                 // A gain that raises the rank is recorded for the panel to show once.
-                var was = Game.RankFor(this, pathBefore);
-                var norank = Game.RankOf(this);
+                var rankBefore = Game.RankFor(this, pathBefore);
+                var rankNow = Game.RankOf(this);
                 // The old rank is worked out from the path points taken before the gain, so only
                 // an actual rise sets NewRank.
-                if (norank.At > was.At) NewRank = norank.Name;
+                if (rankNow.At > rankBefore.At) NewRank = rankNow.Name;
                 // Streak messages are given only on the first gain of the day, so they appear once
                 // per day.
                 if (earned == 0)
@@ -889,12 +888,12 @@ namespace LearnRhino9
                 // on a fixed clock regardless of what each run costs.
                 if (now - _lastCheckAt < Math.Min(3000, _lastCheckMs * 4)) return;
                 // A large model is polled less often than a small one.
-                var tooQuickly = now - _lastPoll > (State.ObjectCount < 20000 ? 450 : 3000);
-                bool full = tooQuickly && Checks.NeedsPolling(Step.Check);
+                var pollDue = now - _lastPoll > (State.ObjectCount < 20000 ? 450 : 3000);
+                bool pollCheckDue = pollDue && Checks.NeedsPolling(Step.Check);
                 // An object event runs the check at once only up to 50000 objects. Above that, a
                 // dirty session still waits for the poll interval, and a polled check runs on its
                 // own interval even when nothing is dirty.
-                if ((_dirty && (State.ObjectCount <= 50000 || tooQuickly)) || full)
+                if ((_dirty && (State.ObjectCount <= 50000 || pollDue)) || pollCheckDue)
                 {
                     _dirty = false;
                     _lastPoll = now;
@@ -1039,8 +1038,7 @@ namespace LearnRhino9
                 lines.Add("Check: " + state + (Result.Detail.Length > 0 ? ". " + Result.Detail : ""));
                 if (withHint && !string.IsNullOrEmpty(Step.Hint)) lines.Add("Hint: " + Step.Hint);
             }
-            var pts = Game.Points(this);
-            lines.Add("Points: " + Game.Number(pts) + " (" + Game.RankOf(this).Name + "), streak " + Game.StreakOf(Progress).Label + ", badges " + Progress.Badges.Count + ".");
+            lines.Add("Points: " + Game.Number(Game.Points(this)) + " (" + Game.RankOf(this).Name + "), streak " + Game.StreakOf(Progress).Label + ", badges " + Progress.Badges.Count + ".");
             var field = Field;
             if (field != null && !field.IsAll)
                 lines.Add("Field: " + field.Title + ". Progress: " + FieldDone + " of " + FieldSteps + " steps across its " + FieldCourses.Count + " courses (" + TotalDone + " of " + TotalSteps + " in all).");
