@@ -432,8 +432,8 @@ internal static class Exercise {
         // A block with no usable pieces adds neither a definition nor instances.
         if (geoms.Count == 0) return ids;
 
-        var ia2 = attrs.Duplicate();
-        ia2.Name = J.Str(op, "instanceName", "")!;
+        var instanceAttrs = attrs.Duplicate();
+        instanceAttrs.Name = J.Str(op, "instanceName", "")!;
 
         var idef = doc.InstanceDefinitions.Find(name);
         int defIndex;
@@ -463,7 +463,7 @@ internal static class Exercise {
             var xf = Rhino.Geometry.Transform.Translation(p - Point3d.Origin);
             if (Math.Abs(angle) > 1e-12)
                 xf = xf * Rhino.Geometry.Transform.Rotation(angle, Vector3d.ZAxis, Point3d.Origin);
-            Guid id = doc.Objects.AddInstanceObject(defIndex, xf, ia2);
+            Guid id = doc.Objects.AddInstanceObject(defIndex, xf, instanceAttrs);
             if (id != Guid.Empty) ids.Add(id);
         }
         return ids;
@@ -538,12 +538,10 @@ internal static class Exercise {
         // their own kind cannot hold, so they become polysurfaces or NURBS first.
         if (xf.SimilarityType == TransformSimilarityType.NotSimilarity) {
             try {
-                if (g is Extrusion ex) { var b = ex.ToBrep(true); g = b ?? g; }
+                if (g is Extrusion ex) g = ex.ToBrep(true) ?? g;
                 if (g is Brep br) br.MakeValidForV2();
-                else if (g is Curve c && c is not NurbsCurve && c is not LineCurve && c is not PolylineCurve) {
-                    var n = c.ToNurbsCurve();
-                    g = n ?? g;
-                }
+                else if (g is Curve c && c is not NurbsCurve && c is not LineCurve && c is not PolylineCurve)
+                    g = c.ToNurbsCurve() ?? g;
             } catch { /* the geometry is transformed as it is */ }
         }
         g.Transform(xf);
@@ -611,9 +609,9 @@ internal static class Exercise {
                 break;
             }
             case "arc3": {
-                var a = J.Pt(op, "a"); var b = J.Pt(op, "b"); var cc = J.Pt(op, "c");
-                if (a is null || b is null || cc is null) break;
-                outList.Add(new ArcCurve(new Arc(a.Value, b.Value, cc.Value)));
+                var a = J.Pt(op, "a"); var b = J.Pt(op, "b"); var c = J.Pt(op, "c");
+                if (a is null || b is null || c is null) break;
+                outList.Add(new ArcCurve(new Arc(a.Value, b.Value, c.Value)));
                 break;
             }
             case "curve": {
@@ -621,15 +619,15 @@ internal static class Exercise {
                 if (pts.Count < 2) break;
                 // The degree is capped at one less than the point count; 3 points give a degree-2
                 // curve.
-                var n = Curve.CreateControlPointCurve(pts, Math.Min(J.Int(op, "degree", 3), pts.Count - 1));
-                if (n is not null) outList.Add(n);
+                var curve = Curve.CreateControlPointCurve(pts, Math.Min(J.Int(op, "degree", 3), pts.Count - 1));
+                if (curve is not null) outList.Add(curve);
                 break;
             }
             case "interp": {
                 var pts = J.PtList(op, "points");
                 if (pts.Count < 2) break;
-                var i = Curve.CreateInterpolatedCurve(pts, J.Int(op, "degree", 3));
-                if (i is not null) outList.Add(i);
+                var curve = Curve.CreateInterpolatedCurve(pts, J.Int(op, "degree", 3));
+                if (curve is not null) outList.Add(curve);
                 break;
             }
             case "point": {

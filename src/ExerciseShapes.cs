@@ -177,7 +177,7 @@ internal static class ExerciseShapes
                 if (J.Bool(op, "cloud", false))
                     output.Add(new PointCloud(pts));
                 else
-                    output.AddRange(pts.Select(p => (GeometryBase)new Point(p)));
+                    output.AddRange(pts.Select(p => new Point(p)));
                 break;
             }
 
@@ -273,16 +273,16 @@ internal static class ExerciseShapes
             {
                 var a = Solids(op, "a", doc);
                 var b = Solids(op, "b", doc);
-                Brep[] joined;
+                Brep[] result;
                 switch ((J.Str(op, "mode", "union") ?? "union").ToLowerInvariant())
                 {
-                    case "difference": joined = Brep.CreateBooleanDifference(a, b, tol); break;
-                    case "intersection": joined = Brep.CreateBooleanIntersection(a, b, tol); break;
+                    case "difference": result = Brep.CreateBooleanDifference(a, b, tol); break;
+                    case "intersection": result = Brep.CreateBooleanIntersection(a, b, tol); break;
                     // Union treats "a" and "b" as one pool; any unknown mode also falls to union.
-                    default: joined = Brep.CreateBooleanUnion(a.Concat(b), tol); break;
+                    default: result = Brep.CreateBooleanUnion(a.Concat(b), tol); break;
                 }
-                if (joined == null) break;
-                output.AddRange(joined);
+                if (result == null) break;
+                output.AddRange(result);
                 break;
             }
             // A rail and a profile, each from a nested op or a point list.
@@ -343,19 +343,19 @@ internal static class ExerciseShapes
             case "join":
             {
                 var made = Built(op, "of", doc);
-                var made_curves = made.OfType<Curve>().ToList();
+                var madeCurves = made.OfType<Curve>().ToList();
                 // Curves and breps from the same "of" are handled separately, and both can appear
                 // in the output.
-                if (made_curves.Count > 0)
+                if (madeCurves.Count > 0)
                 {
-                    var joined = Curve.JoinCurves(made_curves, tol);
-                    output.AddRange(joined != null && joined.Length > 0 ? joined : made_curves.ToArray());
+                    var joined = Curve.JoinCurves(madeCurves, tol);
+                    output.AddRange(joined != null && joined.Length > 0 ? joined : madeCurves.ToArray());
                 }
                 // Curves fail AsBrep, so this keeps only the surface-like results.
-                var made_breps = made.Select(Geo.AsBrep).Where(b => b != null).ToList();
-                if (made_breps.Count == 0) break;
-                var sewn = Brep.JoinBreps(made_breps, tol);
-                foreach (var brep in sewn != null && sewn.Length > 0 ? sewn : made_breps.ToArray())
+                var madeBreps = made.Select(Geo.AsBrep).Where(b => b != null).ToList();
+                if (madeBreps.Count == 0) break;
+                var sewn = Brep.JoinBreps(madeBreps, tol);
+                foreach (var brep in sewn != null && sewn.Length > 0 ? sewn : madeBreps.ToArray())
                     output.Add(J.Bool(op, "cap", false) ? Tidy(brep, true, tol) : brep);
                 break;
             }
@@ -445,9 +445,9 @@ internal static class ExerciseShapes
         // Nested specs run back through MakeShapes, so any shape op can feed another. The op name
         // is lower-cased to match the case labels, and an empty name yields nothing.
         var built = new List<GeometryBase>();
-        if (!J.TryProp(op, key, out var made)) return built;
-        IEnumerable<JsonElement> specs = made.ValueKind == JsonValueKind.Array
-            ? made.EnumerateArray() : new[] { made };
+        if (!J.TryProp(op, key, out var nested)) return built;
+        IEnumerable<JsonElement> specs = nested.ValueKind == JsonValueKind.Array
+            ? nested.EnumerateArray() : new[] { nested };
         foreach (var s in specs)
             if (s.ValueKind == JsonValueKind.Object)
                 foreach (var g in Exercise.MakeShapes((J.Str(s, "op", "") ?? "").ToLowerInvariant(), s, doc))
@@ -466,7 +466,7 @@ internal static class ExerciseShapes
     private static Brep Ready(Brep b)
     {
         // Both steps are best-effort; if either throws, the brep is returned as it was.
-        try { b.Faces.SplitKinkyFaces(Rhino.RhinoMath.ToRadians(1), true); } catch { }
+        try { b.Faces.SplitKinkyFaces(RhinoMath.ToRadians(1), true); } catch { }
         try { if (b.IsSolid && b.SolidOrientation == BrepSolidOrientation.Inward) b.Flip(); } catch { }
         return b;
     }
@@ -477,7 +477,7 @@ internal static class ExerciseShapes
     {
         // Kinked faces are split first so that the naked-edge join and capping work on smooth
         // faces.
-        try { b.Faces.SplitKinkyFaces(Rhino.RhinoMath.ToRadians(1), true); } catch { }
+        try { b.Faces.SplitKinkyFaces(RhinoMath.ToRadians(1), true); } catch { }
         try { if (!b.IsSolid) b.JoinNakedEdges(tol); } catch { }
         // A brep that is already solid is never re-capped.
         if (cap && !b.IsSolid)
@@ -516,9 +516,9 @@ internal static class ExerciseShapes
                 // A single loop that can't be closed abandons the whole cap, so a partly capped
                 // result is never returned.
                 if (!loop.IsClosed && !loop.MakeClosed(tol * 10)) return null;
-                var big = Brep.CreatePlanarBreps(loop, tol * 10);
-                if (big == null || big.Length == 0) return null;
-                parts.AddRange(big);
+                var caps = Brep.CreatePlanarBreps(loop, tol * 10);
+                if (caps == null || caps.Length == 0) return null;
+                parts.AddRange(caps);
             }
             var joined = Brep.JoinBreps(parts, tol * 10);
             // Anything other than exactly one solid counts as failure.
@@ -703,8 +703,8 @@ internal static class ExerciseShapes
         {
             // The method is found at run time; when it is absent, the lookup returns null and the
             // caller falls back to Solid.
-            var defaults = typeof(HatchPattern).GetMethod("GetDefaultHatchPatterns", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static, null, Type.EmptyTypes, null);
-            var all = defaults?.Invoke(null, null) as HatchPattern[];
+            var getDefaults = typeof(HatchPattern).GetMethod("GetDefaultHatchPatterns", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static, null, Type.EmptyTypes, null);
+            var all = getDefaults?.Invoke(null, null) as HatchPattern[];
             return all?.FirstOrDefault(h => h != null && string.Equals(h.Name, name, StringComparison.OrdinalIgnoreCase));
         }
         catch { return null; }
@@ -878,11 +878,11 @@ internal static class ExerciseShapes
         for (int i = 0; i < m.Vertices.Count; i++)
         {
             var v = m.Vertices.Point3dAt(i);
-            double u = 2 * Math.PI * v.X / size, w = 2 * Math.PI * v.Y / size, x = 2 * Math.PI * v.Z / size;
+            double px = 2 * Math.PI * v.X / size, py = 2 * Math.PI * v.Y / size, pz = 2 * Math.PI * v.Z / size;
             // The weights 0.5, 0.3 and 0.2 sum to 1, so f stays within +/-1 and no vertex moves
             // further than "noise".
-            double f = 0.5 * Math.Sin(u + ph1) * Math.Cos(w + ph2) + 0.3 * Math.Sin(1.7 * x + ph3)
-                + 0.2 * Math.Cos(2.3 * (u + w + x) + ph4);
+            double f = 0.5 * Math.Sin(px + ph1) * Math.Cos(py + ph2) + 0.3 * Math.Sin(1.7 * pz + ph3)
+                + 0.2 * Math.Cos(2.3 * (px + py + pz) + ph4);
             var n = (Vector3d)m.Normals[i];
             m.Vertices.SetVertex(i, v + n * (amp * f));
         }
@@ -919,9 +919,9 @@ internal static class ExerciseShapes
     {
         int holes = J.Int(op, "holes", 0), flipped = J.Int(op, "flipped", 0);
         if (holes <= 0 && flipped <= 0) return;
-        int seed = J.Int(op, "seed", 1), lf = m.Faces.Count;
+        int seed = J.Int(op, "seed", 1), faceCount = m.Faces.Count;
         // Meshes with fewer than 20 faces are left undamaged.
-        if (lf < 20) return;                       // too few faces for disjoint one-rings
+        if (faceCount < 20) return;                // too few faces for disjoint one-rings
         var used = new HashSet<int>();
         var holeSel = new List<HashSet<int>>();
         var flipSel = new List<HashSet<int>>();
@@ -930,7 +930,7 @@ internal static class ExerciseShapes
         for (int i = 0; (holeSel.Count < holes || flipSel.Count < flipped) && i++ < 200; )
         {
             // The Min keeps the index in range even if the hash reaches 1.
-            int f0 = Math.Min(lf - 1, (int)(Hash(i, seed) * lf));
+            int f0 = Math.Min(faceCount - 1, (int)(Hash(i, seed) * faceCount));
             var pat = Patch(m, f0);
             // Reserving the neighbors of the patch too leaves at least a ring of intact faces
             // between any two damaged patches.

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.Json;
 using Rhino.DocObjects;
 using Rhino.Geometry;
-using RD = Rhino.DocObjects;
 
 namespace LearnRhino9;
 
@@ -94,9 +93,9 @@ internal static class Where
       }
       // ClosestPoint can fail, and a failure counts as a miss instead of going on to measure a
       // distance from an unset parameter.
-      if (J.Pt(w, "passesThrough") is Point3d mid)
-        if (!crv.ClosestPoint(mid, out double t) || crv.PointAt(t).DistanceTo(mid) > tol)
-          return Miss(out why, "a curve that doesn't pass through " + J.Fmt(mid));
+      if (J.Pt(w, "passesThrough") is Point3d through)
+        if (!crv.ClosestPoint(through, out double t) || crv.PointAt(t).DistanceTo(through) > tol)
+          return Miss(out why, "a curve that doesn't pass through " + J.Fmt(through));
       if (J.Pt(w, "touches") is Point3d near && !Geo.Touches(crv, near, tol))
         return Miss(out why, "a curve that doesn't start or end at " + J.Fmt(near));
       if (J.Has(w, "vertices"))
@@ -276,7 +275,7 @@ internal static class Where
       if (volMax is double hi && got > hi) return Miss(out why, "a solid with volume " + J.Fmt(got) + " (too big)");
     }
 
-    if (J.IntOpt(w, "minFaces") is int faces && Geo.FaceCount(g) < faces)
+    if (J.IntOpt(w, "minFaces") is int minFaces && Geo.FaceCount(g) < minFaces)
       return Miss(out why, "a " + kind + " with " + Geo.FaceCount(g) + " faces");
 
     // A surface's shape.
@@ -286,15 +285,15 @@ internal static class Where
       if (ns == null) return Miss(out why, "a " + kind + " with no surface to measure");
       int du = ns.Degree(0), dv = ns.Degree(1);
       int pu = ns.Points.CountU, pv = ns.Points.CountV;
-      int? wantDeg = J.IntOpt(w, "degreeU"), wantDegV = J.IntOpt(w, "degreeV");
-      int? wantPts = J.IntOpt(w, "pointCountU"), wantPtsV = J.IntOpt(w, "pointCountV");
+      int? wantDegU = J.IntOpt(w, "degreeU"), wantDegV = J.IntOpt(w, "degreeV");
+      int? wantPtsU = J.IntOpt(w, "pointCountU"), wantPtsV = J.IntOpt(w, "pointCountV");
       bool either = J.Bool(w, "eitherDirection", true);
-      bool direct = (wantDeg == null || du == wantDeg) && (wantDegV == null || dv == wantDegV)
-                 && (wantPts == null || pu == wantPts) && (wantPtsV == null || pv == wantPtsV);
+      bool direct = (wantDegU == null || du == wantDegU) && (wantDegV == null || dv == wantDegV)
+                 && (wantPtsU == null || pu == wantPtsU) && (wantPtsV == null || pv == wantPtsV);
       // The same test with U and V swapped, because which direction a surface calls U depends on
       // how it was built. Setting eitherDirection to false demands the exact orientation.
-      bool transposed = either && (wantDeg == null || dv == wantDeg) && (wantDegV == null || du == wantDegV)
-                     && (wantPts == null || pv == wantPts) && (wantPtsV == null || pu == wantPtsV);
+      bool transposed = either && (wantDegU == null || dv == wantDegU) && (wantDegV == null || du == wantDegV)
+                     && (wantPtsU == null || pv == wantPtsU) && (wantPtsV == null || pu == wantPtsV);
       if (!direct && !transposed)
         return Miss(out why, "a surface of degree " + du + "x" + dv + " with " + pu + "x" + pv + " points");
     }
@@ -310,14 +309,14 @@ internal static class Where
     }
     if (J.Str(w, "dim") is string wantDim && !string.Equals(wantDim, "any", StringComparison.OrdinalIgnoreCase))
     {
-      string kindName = DimKind(g);
+      string haveDim = DimKind(g);
       // A wanted "Linear" also accepts an aligned dimension, since both measure a straight
       // distance. Any other wanted kind has to match DimKind's word exactly, ignoring case.
       bool match = string.Equals(wantDim, "Linear", StringComparison.OrdinalIgnoreCase)
-        ? kindName == "Linear" || kindName == "Aligned"
-        : string.Equals(kindName, wantDim, StringComparison.OrdinalIgnoreCase);
+        ? haveDim == "Linear" || haveDim == "Aligned"
+        : string.Equals(haveDim, wantDim, StringComparison.OrdinalIgnoreCase);
       if (!match)
-        return Miss(out why, (kindName.Length > 0 ? "a " + kindName.ToLowerInvariant() + " dimension" : "a " + kind) + " instead of a " + wantDim.ToLowerInvariant() + " dimension");
+        return Miss(out why, (haveDim.Length > 0 ? "a " + haveDim.ToLowerInvariant() + " dimension" : "a " + kind) + " instead of a " + wantDim.ToLowerInvariant() + " dimension");
     }
     if (J.BoolOpt(w, "material") is bool wantMat && Geo.HasMaterial(o) != wantMat)
       return Miss(out why, wantMat ? "an object with no material assigned" : "an object that has a material");
@@ -465,8 +464,8 @@ internal static class Where
       {
         int got = Geo.NonManifoldEdgeCount(mesh);
         // The object is manifold only when it has no non-manifold edges at all.
-        bool asked = got == 0;
-        if (asked != wantManifold)
+        bool isManifold = got == 0;
+        if (isManifold != wantManifold)
           return Miss(out why, wantManifold ? "a mesh with " + got + " non-manifold edges" : "a manifold mesh");
       }
     }
