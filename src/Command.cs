@@ -173,15 +173,15 @@ public sealed class LearnRhino9TutorCommand : Command
             }
             case "lessons":
             {
-                var pill = new List<Course>();
+                var shownCourses = new List<Course>();
                 // With "all" every course is copied into the new list; otherwise the list is
                 // replaced by the session's FieldCourses, so only the current field's courses are
                 // shown.
                 if (string.Equals(argument, "all", StringComparison.OrdinalIgnoreCase))
-                    pill.AddRange(s.Courses);
+                    shownCourses.AddRange(s.Courses);
                 else
-                    pill = s.FieldCourses;
-                foreach (Course c in pill)
+                    shownCourses = s.FieldCourses;
+                foreach (Course c in shownCourses)
                 {
                     // Subtitle is read for its Length, so a course needs a non-null Subtitle here.
                     RhinoApp.WriteLine(c.Title + (c.Subtitle.Length > 0 ? " (" + c.Subtitle + ")" : ""));

@@ -179,7 +179,7 @@ namespace LearnRhino9
 
             var said = new List<(string Text, bool NewParagraph)>(); // SDK events are individual chunks, so the breaks between paragraphs have to be put back.
             string refusal = null;
-            bool pending = false, await = false; string busyWith = null;
+            bool pending = false, toolRunning = false; string busyWith = null;
             foreach (var ev in Items(Get(_turn, "Events")))
             {
                 var kind = Get(ev, "Kind")?.ToString() ?? "";
@@ -195,13 +195,13 @@ namespace LearnRhino9
                     said.Add((text, pending || kind == "Result"));
                     // Any answer text after a tool call clears both flags, so the next chunk joins
                     // the same paragraph unless another tool call comes between.
-                    pending = false; await = false;
+                    pending = false; toolRunning = false;
                 }
                 else if (kind == "ToolUse")
                 {
-                    // await is true only while the latest tool call hasn't finished, so the
+                    // toolRunning is true only while the latest tool call hasn't finished, so the
                     // activity names the tool only while it is actually running.
-                    busyWith = text; pending = true; await = !(Get(ev, "Done") is bool done && done);
+                    busyWith = text; pending = true; toolRunning = !(Get(ev, "Done") is bool done && done);
                 }
             }
 
@@ -216,16 +216,15 @@ namespace LearnRhino9
                 if (line.NewParagraph && body.Length > 0) body.Append("\n\n");
                 body.Append(line.Text);
             }
-            string text2 = AiText.Plain(body.ToString());
             // A refusal that mentions logging in gets sign-in instructions; any other refusal is
             // passed through after the agent's name.
             if (refusal != null) reply.Problem = refusal.IndexOf("logged in", StringComparison.OrdinalIgnoreCase) >= 0 || refusal.IndexOf("/login", StringComparison.OrdinalIgnoreCase) >= 0
                 ? _agent + " isn't signed in yet. Open the AI panel, type /login and sign in, then ask again."
                 : _agent + " couldn't answer: " + refusal;
-            reply.Text = text2;
+            reply.Text = AiText.Plain(body.ToString());
             reply.Done = Get(_turn, "Completed") is bool fin && fin;
             reply.AsksUser = AsksUser();
-            if (!reply.Done) reply.Activity = _stopped ? "Stopping..." : _agent + " is " + (await && busyWith != null ? Doing(busyWith) : "thinking") + "...";
+            if (!reply.Done) reply.Activity = _stopped ? "Stopping..." : _agent + " is " + (toolRunning && busyWith != null ? Doing(busyWith) : "thinking") + "...";
             else if (_stopped) reply.Problem = "Stopped.";
             else if (reply.Text.Length == 0 && reply.Problem.Length == 0) reply.Problem = "No answer came back. The AI panel shows what happened.";
             return reply;

@@ -26,7 +26,7 @@ static class ModelPicture
     /// '_', so different ids can share one file.
     /// </summary>
     private static string Safe(string id) =>
-        new(((id ?? "lesson")).Select(c => char.IsLetterOrDigit(c) || c == '-' || c == '_' ? c : '_').ToArray());
+        new((id ?? "lesson").Select(c => char.IsLetterOrDigit(c) || c == '-' || c == '_' ? c : '_').ToArray());
 
     /// <summary>How many pictures the Gallery holds.</summary>
     public static int Count

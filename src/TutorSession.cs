@@ -418,7 +418,7 @@ namespace LearnRhino9
             {
                 // Record activity for the streak calendar (once per day that earns points).
                 var day = Game.Today;
-                var earned = Progress.DayPoints.TryGetValue(day, out var so) ? so : 0;
+                var earned = Progress.DayPoints.TryGetValue(day, out var stored) ? stored : 0;
 
                 // First steps of a new day: acknowledge the comeback once (20 points), then count
                 // the day's points once the claimed credits are known.
