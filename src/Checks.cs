@@ -1666,7 +1666,7 @@ internal static class Checks
         foreach (string t in tags)
         {
             Curve? c = TaggedCurve(ctx, t);
-            if (c is null || !Geo.TryCircle(c, 0.01, out Circle k)) return CheckResult.Fail(ctx.Missing("circles"));
+            if (c is null || !Geo.TryCircle(c, Geo.Fit, out Circle k)) return CheckResult.Fail(ctx.Missing("circles"));
             circles.Add(k);
         }
         double tol = Math.Max(ctx.Tol, 0.02);
@@ -1884,8 +1884,8 @@ internal static class Checks
         {
             what = "the radius";
             Curve? crv = TaggedCurve(ctx, tag);
-            if (crv != null && Geo.TryCircle(crv, 0.01, out Circle k)) { value = k.Radius; return true; }
-            if (crv != null && Geo.TryArc(crv, 0.01, out Arc a)) { value = a.Radius; return true; }
+            if (crv != null && Geo.TryCircle(crv, Geo.Fit, out Circle k)) { value = k.Radius; return true; }
+            if (crv != null && Geo.TryArc(crv, Geo.Fit, out Arc a)) { value = a.Radius; return true; }
             return false;
         }
 

@@ -17,7 +17,7 @@ namespace LearnRhino9;
 internal static class Geo
 {
     // Circles, lines and polylines are recognised to this tolerance when no other is given.
-    private const double Fit = 0.01;
+    public const double Fit = 0.01;
 
     // --------------------------------------------------------------------
     // The document: objects, exercise tags, layers, display attributes

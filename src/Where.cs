@@ -121,9 +121,9 @@ internal static class Where
         // ellipse or an unrecognised curve has no single radius, so it is given NaN and fails any
         // radius test with "isn't round". Its centre falls back to the ellipse origin, or to the
         // centre of its bounding box.
-        if (Geo.TryCircle(crv, 0.01, out Circle cl)) { gotR = cl.Radius; gotC = cl.Center; }
-        else if (Geo.TryArc(crv, 0.01, out Arc a)) { gotR = a.Radius; gotC = a.Center; }
-        else if (Geo.TryEllipse(crv, 0.01, out Ellipse e)) { gotR = double.NaN; gotC = e.Plane.Origin; }
+        if (Geo.TryCircle(crv, Geo.Fit, out Circle cl)) { gotR = cl.Radius; gotC = cl.Center; }
+        else if (Geo.TryArc(crv, Geo.Fit, out Arc a)) { gotR = a.Radius; gotC = a.Center; }
+        else if (Geo.TryEllipse(crv, Geo.Fit, out Ellipse e)) { gotR = double.NaN; gotC = e.Plane.Origin; }
         else { gotR = double.NaN; gotC = crv.GetBoundingBox(true).Center; }
         if (radius is double r)
         {
@@ -137,7 +137,7 @@ internal static class Where
       }
       if (J.TryProp(w, "ellipse", out JsonElement el))
       {
-        if (!Geo.TryEllipse(crv, 0.01, out Ellipse e))
+        if (!Geo.TryEllipse(crv, Geo.Fit, out Ellipse e))
           return Miss(out why, "a curve that isn't an ellipse");
         double r1 = J.Num(el, "r1"), r2 = J.Num(el, "r2");
         // The radii are compared sorted by size, so r1 and r2 may be given in either order and the
