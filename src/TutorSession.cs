@@ -486,7 +486,7 @@ namespace LearnRhino9
                     {
                         // Earlier completions are credited at a flat 2 points for info steps and
                         // 10 for others.
-                        Progress.Score[s.Key] = s.IsInfo ? Game.ReadPoints : Game.TaskPoints;
+                        Progress.Score[s.Key] = Game.StepMax(s);
                         any = true;
                     }
             // Award is also run to grant badges the credited points now earn. Any result forces a
