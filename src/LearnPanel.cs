@@ -699,7 +699,7 @@ namespace LearnRhino9
       // The score counts up to the new total when a step is earned (Animate), and
       // the points gained fly up beside it and fade.
       var pointsFont = SystemFonts.Bold(10);
-      string n = Game.Number(Math.Max(0, _shownPoints)) + " pointsFont";
+      string n = Game.Number(Math.Max(0, _shownPoints)) + " pts";
       const float statY = 62;
       g.DrawText(pointsFont, Colors.White, 10, statY, n);
       float afterN = 10 + g.MeasureString(pointsFont, n).Width;
